@@ -77,7 +77,7 @@ public sealed record NetworkTarget(
         IReadOnlyList<int>? probePorts = null,
         decimal hourlyRate = 0m)
     {
-        var parts = cidr.Split('/', 2, StringSplitOptions.TrimEntries);
+        var parts = cidr.Split('/', 2).Select(part => part.Trim()).ToArray();
         if (parts.Length != 2
             || !IPAddress.TryParse(parts[0], out var network)
             || network.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork

@@ -64,7 +64,7 @@ public sealed class ScanSettings
 
         return NormalizeProbePorts(
             rawPorts
-                .Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries).Select(token => token.Trim()).Where(token => token.Length > 0)
                 .Select(token =>
                 {
                     if (!int.TryParse(token, out var port) || port is < 1 or > 65535)
@@ -342,7 +342,7 @@ public sealed class ScanSettings
         string additionalStart, string additionalEnd)
     {
         var material = $"{name.Trim().ToUpperInvariant()}|{start}|{end}|{additionalStart}|{additionalEnd}";
-        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(material));
+        var hash = System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(material));
         return "STORE-" + Convert.ToHexString(hash)[..24];
     }
 
@@ -370,7 +370,7 @@ public sealed class ScanSettings
                 continue;
             }
 
-            foreach (var token in timeText.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var token in timeText.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0))
             {
                 if (!TimeOnly.TryParse(token, out var parsed))
                 {

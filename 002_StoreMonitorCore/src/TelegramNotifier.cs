@@ -34,7 +34,7 @@ public sealed class TelegramNotifier
         });
 
         using var response = await HttpClient.PostAsync(endpoint, content, cancellationToken);
-        var responseText = await response.Content.ReadAsStringAsync(cancellationToken);
+        var responseText = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
         {
@@ -71,7 +71,7 @@ public sealed class TelegramNotifier
         content.Add(imageContent, "photo", "storemonitor-daily-scan.png");
 
         using var response = await HttpClient.PostAsync(endpoint, content, cancellationToken);
-        var responseText = await response.Content.ReadAsStringAsync(cancellationToken);
+        var responseText = await response.Content.ReadAsStringAsync();
 
         // Unlike the text send, the photo response body is not inspected for "ok": false, so only
         // HTTP status failures are reported.
