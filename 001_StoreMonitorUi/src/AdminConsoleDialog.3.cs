@@ -492,7 +492,8 @@ sealed partial class AdminConsoleDialog : Form
         {
             return JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions
             {
-                PropertyNameCaseInsensitive = true
+                PropertyNameCaseInsensitive = true,
+                Converters = { new DateOnlyJsonConverter() }
             });
         }
         catch
@@ -502,13 +503,13 @@ sealed partial class AdminConsoleDialog : Form
     }
 
     private static StringContent CreateJsonContent<T>(T value)
-        => new(JsonSerializer.Serialize(value), System.Text.Encoding.UTF8, "application/json");
+        => new(JsonSerializer.Serialize(value, new JsonSerializerOptions { Converters = { new DateOnlyJsonConverter() } }), System.Text.Encoding.UTF8, "application/json");
 
     /// <summary>
     /// Finds the first "message" property matched case-insensitively that holds a string.
     /// Non-object roots, invalid JSON and non-string values all give an empty string.
     /// </summary>
-    private static string ExtractJsonMessage(string? json)
+    internal static string ExtractJsonMessage(string? json)
     {
         if (string.IsNullOrWhiteSpace(json))
         {

@@ -1,4 +1,3 @@
-using StoreMonitor.Core.Models;
 
 namespace StoreMonitor.Ui;
 

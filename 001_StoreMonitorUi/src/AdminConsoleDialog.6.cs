@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using StoreMonitor.Core.Security;
 
 namespace StoreMonitor.Ui;
 
@@ -49,19 +48,4 @@ internal sealed partial class AdminConsoleDialog : Form
         long? LastUpdateId,
         string LastError,
         List<AdminTelegramRecipientDto> Recipients);
-
-    private sealed partial record AdminTelegramRecipientDto(
-        long RecipientId,
-        long ApiKeyId,
-        string KeyName,
-        string KeyPrefix,
-        string ChatId,
-        string TelegramUserId,
-        string TelegramUsername,
-        string DisplayName,
-        bool IsActive,
-        DateTimeOffset BoundAt,
-        DateTimeOffset? LastMessageAt,
-        string LastMessageStatus,
-        string LastMessageError);
 }

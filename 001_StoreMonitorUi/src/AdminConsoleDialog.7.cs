@@ -1,7 +1,4 @@
 using Microsoft.Win32;
-using StoreMonitor.Core.Models;
-using StoreMonitor.Ui.Api;
-using StoreMonitor.Ui.Localization;
 using System.Drawing.Drawing2D;
 using System.Net.Http.Json;
 
@@ -53,19 +50,6 @@ internal sealed partial class AdminConsoleDialog : Form
         string LastError);
 
     private sealed record AdminIssueApiKeyRequestDto(
-        string KeyName,
-        DateOnly ValidFromDate,
-        DateOnly ValidToDate,
-        int MaxStoreCount,
-        int AllowedConcurrentKeys,
-        int SessionTimeoutSeconds,
-        string RoleName);
-
-    /// <summary>
-    /// Carries the same fields as the issue request, so a change to one shape usually needs the
-    /// other.
-    /// </summary>
-    private sealed record AdminUpdateApiKeyRequestDto(
         string KeyName,
         DateOnly ValidFromDate,
         DateOnly ValidToDate,

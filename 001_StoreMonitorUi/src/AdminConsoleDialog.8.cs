@@ -65,7 +65,7 @@ internal sealed partial class AdminConsoleDialog : Form
         string SettingsJson,
         string Notes);
 
-    private sealed record AdminSaveProbePortPolicyRequestDto(
+    internal sealed record AdminSaveProbePortPolicyRequestDto(
         IReadOnlyList<int> Ports,
         int RefreshIntervalSeconds,
         string Notes);

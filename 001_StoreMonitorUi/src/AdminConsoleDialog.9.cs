@@ -2,14 +2,11 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
-using StoreMonitor.Core.Licensing;
 
 namespace StoreMonitor.Ui;
 
 internal sealed partial class AdminConsoleDialog : Form
 {
-    private sealed partial record AdminSaveProbePortPolicyRequestDto;
-
     /// <summary>
     /// Request body for the administrator's own password change; the current password is sent
     /// alongside the new one.

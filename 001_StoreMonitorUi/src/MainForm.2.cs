@@ -351,7 +351,7 @@ public sealed partial class MainForm : Form
             : "StoreMonitor";
     }
 
-    private string BuildWindowTitle(string storeTitleText)
+    private string BuildWindowTitle(string storeTitleText = "")
     {
         var baseTitle = GetBaseWindowTitle();
         var title = string.IsNullOrWhiteSpace(storeTitleText)

@@ -384,7 +384,7 @@ public sealed partial class MainForm : Form
                 return;
             }
 
-            await CheckStoreMonitorUpdateAsync(manual: false, includePrerelease: false, forceApply: false);
+            await CheckStoreMonitorUpdateAsync(showLatestMessage: false, showErrorMessage: false, promptToInstall: false);
             _updateCheckTimer.Start();
 
             await RefreshProbePortPolicyAsync(force: true, showError: false);
@@ -431,7 +431,7 @@ public sealed partial class MainForm : Form
     {
         // The short delay gives the UI time to settle before the first scan starts.
         await Task.Delay(150);
-        await StartScanAsync(settings, "시작 스캔", manual: false);
+        await StartScanAsync(settings, "시작 스캔", sendTelegramOnSuccess: true);
     }
 
     private async Task StartManualScanAsync()
@@ -439,7 +439,7 @@ public sealed partial class MainForm : Form
         try
         {
             var settings = BuildSettingsFromInputs();
-            await StartScanAsync(settings, "수동 스캔", manual: true);
+            await StartScanAsync(settings, "수동 스캔", sendTelegramOnSuccess: false);
         }
         catch (Exception ex)
         {
@@ -540,7 +540,7 @@ public sealed partial class MainForm : Form
         // Saving an empty or entirely invalid list is refused before any request is sent.
         if (normalized.Count == 0) throw new InvalidOperationException("저장할 포트가 없습니다.");
         using var client = _runtimeApiContext.CreateHttpClient();
-        using var content = new StringContent(JsonSerializer.Serialize(new AdminSaveProbePortPolicyRequestDto(normalized, _probePortRefreshIntervalSeconds, sourceLabel + "에서 저장")), Encoding.UTF8, "application/json");
+        using var content = new StringContent(JsonSerializer.Serialize(new AdminConsoleDialog.AdminSaveProbePortPolicyRequestDto(normalized, _probePortRefreshIntervalSeconds, sourceLabel + "에서 저장")), Encoding.UTF8, "application/json");
         using var response = await client.PutAsync("api/admin/probe-port-policy", content);
         var responseText = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException(string.IsNullOrWhiteSpace(ExtractJsonMessage(responseText)) ? $"포트 정책 저장에 실패했습니다. ({(int)response.StatusCode})" : ExtractJsonMessage(responseText));

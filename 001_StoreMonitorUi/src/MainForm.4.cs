@@ -14,6 +14,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using StoreMonitor.Core;
+using StoreMonitor.Core.ProductOps;
 
 namespace StoreMonitor.Ui;
 
@@ -60,7 +61,7 @@ public sealed partial class MainForm : Form
             var report = await ExecuteScanAsync(settings, _scanCancellationSource.Token);
             var snapshot = RenderReport(report);
             await SaveLatestStoreHistorySnapshotAsync(snapshot);
-            await RefreshStoreSummaryDataAsync(forcePanels: true, refreshHistory: false, persistTrackedStatus: false);
+            await RefreshStoreSummaryDataAsync(reloadAvailableDates: true);
             // Set only after the snapshot save and the summary refresh both succeed; a failure in
             // the Telegram send below still counts as saved.
             historySnapshotSaved = true;
@@ -307,7 +308,7 @@ public sealed partial class MainForm : Form
     {
         // The argument format is "metric|grouping|yyyyMMdd", e.g. "revenue|daily|20240105"; the
         // grouping is matched ignoring case.
-        var parts = (argument ?? string.Empty).Split('|', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var parts = (argument ?? string.Empty).Split('|').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         if (parts.Length != 3 ||
             parts[0] is not ("revenue" or "utilization" or "scan") ||
             !Enum.TryParse<UtilizationGrouping>(parts[1], true, out var grouping) ||

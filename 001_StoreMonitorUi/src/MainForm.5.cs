@@ -101,7 +101,7 @@ public sealed partial class MainForm : Form
         // directly instead.
         if (_storeSummaryDatePicker.Value.Date == today.Date)
         {
-            _ = RefreshStoreSummaryPageAsync(forceReload: true);
+            _ = RefreshStoreSummaryPageAsync();
             return;
         }
 

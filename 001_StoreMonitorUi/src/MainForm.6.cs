@@ -123,7 +123,10 @@ public sealed partial class MainForm : Form
         try
         {
             var retentionDays = GetHistoryRetentionDays();
-            await StoreHistoryStore.UpsertSnapshotAsync(_historyPath, snapshot, retentionDays);
+            // The scan's live-host rows wait in the cache (the snapshot itself carries none), so
+            // they are stored with it here.
+            var detailRows = _storeSummaryDetailRowsCache.TryGetValue(GetStoreSummarySnapshotCacheKey(snapshot.Timestamp), out var cachedRows) ? cachedRows : snapshot.DetailRows;
+            await StoreHistoryStore.UpsertSnapshotAsync(_historyPath, snapshot with { DetailRows = detailRows }, retentionDays);
         }
         catch (Exception ex)
         {
@@ -290,17 +293,17 @@ public sealed partial class MainForm : Form
                 revenueBundle.TotalRevenueBuckets,
                 storeNames,
                 mode,
-                percentAxis: false,
-                valueAxisTitle: "예상 금액 (원)",
-                storeColorMap: GetConfiguredStoreColorMap(),
+                isPercentage: false,
+                yAxisTitle: "예상 금액 (원)",
+                storeColors: GetConfiguredStoreColorMap(),
                 grouping: grouping,
                 focusDate: focusDate,
-                tooltipMeasures: BuildAnalyticsTooltipMap(
+                tooltipValues: BuildAnalyticsTooltipMap(
                     revenueBundle,
                     utilizationBuckets,
                     storeNames),
-            primaryTooltipTitle: "예상 금액",
-            primaryValueSuffix: "원");
+            valueLabel: "예상 금액",
+            valueSuffix: "원");
 
             if (navigationDate is null)
             {

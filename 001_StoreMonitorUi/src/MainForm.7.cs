@@ -5,9 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using StoreMonitor.App.Presets;
-using StoreMonitor.App.UsageBasedRule;
-using StoreMonitor.App.SessionFees;
 using StoreMonitor.Core;
 
 namespace StoreMonitor.Ui;
@@ -160,8 +157,8 @@ public sealed partial class MainForm
                 // margins leave room for the top label and the x-axis area.
                 var plotRect = new Rectangle(72, 28, bounds.Width - 96, bounds.Height - 94);
                 var font = new Font("Segoe UI", 8f);
-                var gridPen = new Pen(uiThemePalette.GridLine);
-                var axisPen = new Pen(uiThemePalette.Axis, 1.2f);
+                var gridPen = new Pen(uiThemePalette.ChartGridLineColor);
+                var axisPen = new Pen(uiThemePalette.ChartBorderColor, 1.2f);
                 var textBrush = new SolidBrush(uiThemePalette.GridForeground);
 
                 for (var step = 0; step <= 5; step++)
@@ -260,7 +257,7 @@ public sealed partial class MainForm
             var slotWidth = (float)plotArea.Width / Math.Max(1, buckets.Count);
             using var labelFont = new Font("Segoe UI", 7f, FontStyle.Bold);
             using var valueTextBrush = new SolidBrush(CurrentUiThemePalette.GridForeground);
-            if (chartMode == AnalyticsChartMode.Line)
+            if (chartMode is AnalyticsChartMode.Line or AnalyticsChartMode.Lines)
             {
                 var linePoints = Enumerable.Range(0, buckets.Count)
                     .Select(_ => new List<(PointF Point, decimal Value, int StoreIndex)>())

@@ -169,7 +169,7 @@ public sealed partial class MainForm
             // The normalized key is what gets stored, while the logged name comes from the palette
             // resolved from the raw key.
             var normalizedThemeKey = NormalizeUiThemeKey(themeKey);
-            await currentSettings.WithOverrides(uiThemeName: normalizedThemeKey).SaveAsync(_settingsPath);
+            await currentSettings.WithOverrides(uiTheme: normalizedThemeKey).SaveAsync(_settingsPath);
             var paletteName = GetUiThemePalette(themeKey).DisplayName;
             AppendLog($"화면 스타일을 '{paletteName}'으로 저장했습니다.");
         }
@@ -575,7 +575,7 @@ public sealed partial class MainForm
         return panel;
     }
 
-    private static Button CreateActionButton(string text, bool accent)
+    private static Button CreateActionButton(string text, bool primary)
     {
         var button = new StateAwareButton
         {
@@ -587,17 +587,17 @@ public sealed partial class MainForm
             Font = new Font("Segoe UI", 8F, FontStyle.Regular, GraphicsUnit.Point)
         };
 
-        // Icons are applied before the colours are set. Both use the same accent flag, so an icon
+        // Icons are applied before the colours are set. Both use the same primary flag, so an icon
         // and its colours always agree.
-        UiButtonIcons.Apply(button, text, accent);
+        UiButtonIcons.Apply(button, text, primary);
         // Marking registers the role for later theme switches, and the following call applies the
         // current palette immediately so the button is correct before any switch.
-        ThemeRegistry.Mark(button, accent ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
-        ApplyThemedButtonStyle(button, accent ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
+        ThemeRegistry.Mark(button, primary ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
+        ApplyThemedButtonStyle(button, primary ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
         return button;
     }
 
-    private static Button CreateFillButton(string text, bool accent)
+    private static Button CreateFillButton(string text, bool primary)
     {
         var button = new StateAwareButton
         {
@@ -609,9 +609,9 @@ public sealed partial class MainForm
             Font = new Font("Segoe UI", 8F, FontStyle.Regular, GraphicsUnit.Point)
         };
 
-        UiButtonIcons.Apply(button, text, accent);
-        ThemeRegistry.Mark(button, accent ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
-        ApplyThemedButtonStyle(button, accent ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
+        UiButtonIcons.Apply(button, text, primary);
+        ThemeRegistry.Mark(button, primary ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
+        ApplyThemedButtonStyle(button, primary ? UiThemeRole.ButtonAccent : UiThemeRole.ButtonNeutral);
         return button;
     }
 

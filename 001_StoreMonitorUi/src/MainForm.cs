@@ -35,6 +35,88 @@ public sealed partial class MainForm : Form
     private int _probePortRefreshIntervalSeconds = 300;
     private string _announcedUpdateReleaseId = string.Empty;
     private readonly System.Windows.Forms.Timer _updateCheckTimer = new() { Interval = 6 * 60 * 60 * 1000 };
+    private readonly bool _isAdminMode;
+    private readonly bool _portProbeOnlyMode;
+    private readonly Program.RuntimeApiContext? _runtimeApiContext;
+    private readonly ContextMenuStrip _storeSummaryContextMenu;
+    private readonly ContextMenuStrip _trayContextMenu;
+    private readonly ContextMenuStrip _targetGridContextMenu;
+    private readonly DateTimePicker _storeSummaryDatePicker;
+    private readonly NotifyIcon _trayIcon;
+    private readonly SplitContainer _rootSplitContainer;
+    private readonly DataGridView _targetGrid;
+    private readonly DataGridView _resultsGrid;
+    private readonly DataGridView _storeSummaryGrid;
+    private readonly TextBox _logTextBox;
+    private readonly TextBox _telegramBotTokenTextBox;
+    private readonly TextBox _telegramChatIdTextBox;
+    private readonly ComboBox _uiThemeComboBox;
+    private readonly NumericUpDown _timeoutNumeric;
+    private readonly NumericUpDown _parallelNumeric;
+    private readonly NumericUpDown _maxHostsNumeric;
+    private readonly NumericUpDown _scheduleIntervalNumeric;
+    private readonly NumericUpDown _historyRetentionNumeric;
+    private readonly CheckBox _runImmediatelyCheckBox;
+    private readonly CheckBox _sendHourlyDailyScanGraphCheckBox;
+    private readonly Button _addTargetButton;
+    private readonly Button _removeTargetButton;
+    private readonly Button _saveButton;
+    private readonly Button _scanButton;
+    private readonly Button _cancelScanButton;
+    private readonly Button _startSchedulerButton;
+    private readonly Button _stopSchedulerButton;
+    private readonly Button _portProbeButton;
+    private readonly Button _importSettingsAndHistoryButton;
+    private readonly Button _telegramReportSelectionButton;
+    private readonly Button _notificationTelegramTabButton;
+    private readonly Button _storeSummaryPreviousPageButton;
+    private readonly Button _storeSummaryNextPageButton;
+    private readonly Button _storeSummaryHourlyButton;
+    private readonly Button _storeSummaryDailyButton;
+    private readonly Button _storeSummaryWeeklyButton;
+    private readonly Button _storeSummaryMonthlyButton;
+    private readonly Button _storeSummaryScanResultButton;
+    private readonly Button _storeSummaryUtilizationButton;
+    private readonly Button _storeSummaryRevenueButton;
+    private readonly TableLayoutPanel _storeSummaryPagingPanel;
+    private readonly TableLayoutPanel _storeSummaryQuickActionPanel;
+    private readonly Label _storeSummaryQuickActionLabel;
+    private readonly Label _storeSummaryPageInfoLabel;
+    private readonly Label _statusValueLabel;
+    private readonly Label _nextRunValueLabel;
+    private readonly Label _lastScanValueLabel;
+    private readonly Label _summaryValueLabel;
+    private readonly Label _notificationStatusLabel;
+    private readonly Label _notificationConnectionValueLabel;
+    private readonly Label _notificationKeyValueLabel;
+    private readonly Label _notificationPeriodValueLabel;
+    private readonly Label _notificationStoreLimitValueLabel;
+    private ToolStripMenuItem _trayUpdateMenuItem = null!;
+    private Button? _updateButton;
+    private Button? _policySyncButton;
+    private string? _notificationKeyClipboardValue;
+    private string? _lastLicenseNoticeMessage;
+    private bool _licenseNoticeShownForCurrentSession;
+    private bool _initialized;
+    private bool _allowExit;
+    private bool _isApplyingSettings;
+    private bool _isImportingWorkspace;
+    private bool _isScanning;
+    private bool _trayBalloonShown;
+    private bool _probePortSyncInProgress;
+    private bool _updateCheckInProgress;
+    private bool _sendWeeklyStoreReportToTelegram;
+    private bool _sendThirtyDayRevenueReportToTelegram;
+    private bool _isStoreSummaryDateFilterEnabled;
+    private bool _suppressStoreSummaryDateFilterActivation;
+    private bool _storeSummaryPageLoadInProgress;
+    private int _storeSummaryPageIndex;
+    private int _storeSummaryTotalCount;
+    private StoreSummaryQuickMetricMode _storeSummaryQuickMetricMode = StoreSummaryQuickMetricMode.None;
+    private CancellationTokenSource? _scanCancellationSource;
+    private ScanSettings? _scheduledSettings;
+    private ScanReport? _lastReport;
+    private StoreMonitorUpdateSnapshot? _pendingStoreMonitorUpdate;
 
     /// <summary>
     /// Builds the whole main window in code. Theme, context menus and the date picker are created
@@ -78,9 +160,9 @@ public sealed partial class MainForm : Form
             // the page is loaded later by the start-up path.
             if (_initialized)
             {
-                // forceReloadCurrentPage is true because the page index stays the same while the
-                // date changes, so a cached page would show the old date's rows.
-                RefreshStoreSummaryPageAsync(resetPageToFirst: false, forceReloadCurrentPage: true);
+                // The page index stays the same while the date changes; the page is always reloaded,
+                // so the grid shows the new date's rows.
+                RefreshStoreSummaryPageAsync();
             }
         };
         // AutomaticDelay is in milliseconds, so whatever StoreSummaryPageSize holds is also the
@@ -546,7 +628,7 @@ public sealed partial class MainForm : Form
         notificationInner.Controls.Add(notificationHeader, 0, 0);
         // The bot-token and chat-id boxes are never added to a layout. They only carry values and
         // are not shown on screen.
-        _telegramBotTokenTextBox = CreateInputTextBox(usePasswordChar: true);
+        _telegramBotTokenTextBox = CreateInputTextBox(secret: true);
         _telegramChatIdTextBox = CreateInputTextBox();
         _notificationStatusLabel = CreateWrappedNoteLabel(string.Empty);
         _notificationStatusLabel.Margin = Padding.Empty;
@@ -869,7 +951,7 @@ public sealed partial class MainForm : Form
             if (_storeSummaryPageIndex > 0)
             {
                 _storeSummaryPageIndex--;
-                await RefreshStoreSummaryPageAsync(resetPageToFirst: false, forceReloadCurrentPage: false);
+                await RefreshStoreSummaryPageAsync();
             }
         };
         _storeSummaryPagingPanel.Controls.Add(_storeSummaryPreviousPageButton, 1, 0);
@@ -885,7 +967,7 @@ public sealed partial class MainForm : Form
             if (HasNextStoreSummaryPage())
             {
                 _storeSummaryPageIndex++;
-                await RefreshStoreSummaryPageAsync(resetPageToFirst: false, forceReloadCurrentPage: false);
+                await RefreshStoreSummaryPageAsync();
             }
         };
         _storeSummaryPagingPanel.Controls.Add(_storeSummaryNextPageButton, 2, 0);
@@ -985,7 +1067,7 @@ public sealed partial class MainForm : Form
         _probePortSyncTimer.Tick += async (_, _) => await RefreshProbePortPolicyAsync(false, false);
         // The update check runs every 6 hours and stays silent, with no prompt, download or
         // failure message.
-        _updateCheckTimer.Tick += async (_, _) => await CheckStoreMonitorUpdateAsync(showCurrentMessage: false, downloadAfterPrompt: false, showFailureMessage: false);
+        _updateCheckTimer.Tick += async (_, _) => await CheckStoreMonitorUpdateAsync(showLatestMessage: false, promptToInstall: false, showErrorMessage: false);
         Load += (_, _) => AdjustResponsiveLayout();
         Resize += (_, _) =>
         {

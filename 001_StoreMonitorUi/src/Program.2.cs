@@ -123,7 +123,7 @@ internal static partial class Program
     /// These names are relative to a workspace folder. The SQLite -shm and -wal side files are
     /// listed next to scan-history.db so they are always handled together with the database.
     /// </summary>
-    private static readonly string[] WorkspaceArtifactFileNames =
+    internal static readonly string[] WorkspaceArtifactFileNames =
     [
         "scanner-settings.json",
         "scan-history.db",
@@ -156,7 +156,8 @@ internal static partial class Program
     private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
-        WriteIndented = true
+        WriteIndented = true,
+        Converters = { new DateOnlyJsonConverter() }
     };
 
     private static readonly Color PromptWindowColor = Color.FromArgb(6, 14, 28);

@@ -208,12 +208,4 @@ internal static partial class Program
     private sealed record ApiKeyDisconnectRequestDto(string? Reason);
 
     private sealed record AdminLoginRequestDto(string LoginId, string Password);
-
-    private sealed partial record ApiKeyConnectResponseDto(
-        string? Status,
-        bool ReusedExistingSession,
-        string? SessionHeaderName,
-        string? SessionToken,
-        CurrentApiKeyDto? ApiKey,
-        ApiKeySessionDto? Session);
 }

@@ -7,9 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using MySqlConnector;
-using StoreMonitor.Core.Config;
-using StoreMonitor.Core.Logging;
-using StoreMonitor.Extractor;
 using Microsoft.Data.Sqlite;
 
 namespace StoreMonitor.Ui;

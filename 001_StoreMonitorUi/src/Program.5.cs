@@ -10,8 +10,6 @@ namespace StoreMonitor.Ui;
 
 internal static partial class Program
 {
-    private sealed partial record ConnectConflictResponseDto;
-
     /// <summary>
     /// Reply body of the admin sign-in; JSON property names map onto these positional parameters,
     /// and the user comes back nested.

@@ -7,10 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
-using StoreMonitor.Core.Access;
 using StoreMonitor.Core.ProductOps;
-using StoreMonitor.Core.Models;
-using StoreMonitor.Core.Services;
 
 namespace StoreMonitor.Ui;
 
@@ -612,7 +609,7 @@ internal static partial class Program
             Margin = new Padding(0, 8, 0, 4),
             Anchor = AnchorStyles.Left
         };
-        StylePromptButton(productOpsButton, secondary: false);
+        StylePromptButton(productOpsButton, isPrimary: true);
         // The button is disabled while registration runs so it cannot start twice; IsDisposed is
         // checked because a successful run closes the form.
         productOpsButton.Click += async (_, _) =>
@@ -716,13 +713,12 @@ internal static partial class Program
             Margin = new Padding(0, 5, 0, 3),
             Anchor = AnchorStyles.Left
         };
-        StylePromptButton(migrateButton, secondary: false);
+        StylePromptButton(migrateButton, isPrimary: true);
         migrateButton.Click += async (_, _) =>
         {
             using var browser = new FolderBrowserDialog
             {
                 Description = "StoreMonitor가 사용하던 폴더를 선택하세요.",
-                UseDescriptionForTitle = true,
                 ShowNewFolderButton = false
             };
             if (browser.ShowDialog(dialog) != DialogResult.OK)

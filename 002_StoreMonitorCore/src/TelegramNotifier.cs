@@ -15,6 +15,15 @@ public sealed class TelegramNotifier
         Timeout = TimeSpan.FromSeconds(15)
     };
 
+    /// <summary>
+    /// Bot API base address. The real one is the default; STOREMONITOR_TELEGRAM_API_BASE_URL points
+    /// the sends at another one (e.g. the loopback stand-in in stubs/).
+    /// </summary>
+    public static string ApiBaseUrl { get; set; } =
+        Environment.GetEnvironmentVariable("STOREMONITOR_TELEGRAM_API_BASE_URL") is { Length: > 0 } configured
+            ? configured.Trim().TrimEnd('/')
+            : "https://api.telegram.org";
+
     public async Task SendScanSummaryAsync(ScanSettings settings, ScanReport report, CancellationToken cancellationToken = default)
     {
         // Without both bot token and chat id configured, sending is silently skipped rather than
@@ -26,7 +35,7 @@ public sealed class TelegramNotifier
 
         // The token is trimmed because it sits in the URL path, where stray whitespace would break
         // the request.
-        var endpoint = $"https://api.telegram.org/bot{settings.TelegramBotToken.Trim()}/sendMessage";
+        var endpoint = $"{ApiBaseUrl}/bot{settings.TelegramBotToken.Trim()}/sendMessage";
         using var content = new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["chat_id"] = settings.TelegramChatId.Trim(),
@@ -61,7 +70,7 @@ public sealed class TelegramNotifier
             return;
         }
 
-        var endpoint = $"https://api.telegram.org/bot{settings.TelegramBotToken.Trim()}/sendPhoto";
+        var endpoint = $"{ApiBaseUrl}/bot{settings.TelegramBotToken.Trim()}/sendPhoto";
         using var content = new MultipartFormDataContent();
         content.Add(new StringContent(settings.TelegramChatId.Trim()), "chat_id");
         content.Add(new StringContent(caption ?? string.Empty, Encoding.UTF8), "caption");
