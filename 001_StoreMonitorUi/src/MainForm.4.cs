@@ -422,11 +422,24 @@ public sealed partial class MainForm : Form
             graphics.DrawString($"StoreMonitor {GetTelegramMetricName(metric)} {GetTelegramGroupingName(grouping)} 그래프", titleFont, textBrush, 32, 20);
             graphics.DrawString($"기준일 {focusDate:yyyy-MM-dd}", Font, textBrush, 34, 55);
         }
-        chartControl.DrawToBitmap(bitmap, new Rectangle(0, 80, width, 680));
+        DrawControlTreeToBitmap(chartControl, bitmap, new Point(0, 80));
 
         using var output = new MemoryStream();
         bitmap.Save(output, ImageFormat.Png);
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// Mono's DrawToBitmap paints only the control itself, so each child is drawn at its own place
+    /// after its parent.
+    /// </summary>
+    private static void DrawControlTreeToBitmap(Control control, Bitmap bitmap, Point origin)
+    {
+        control.DrawToBitmap(bitmap, new Rectangle(origin, control.Size));
+        foreach (Control child in control.Controls)
+        {
+            DrawControlTreeToBitmap(child, bitmap, new Point(origin.X + child.Left, origin.Y + child.Top));
+        }
     }
 
     private async Task<IReadOnlyList<TelegramGraphPage>> CreateTelegramRecent24HourScanGraphPagesAsync(DateTime cutoff)

@@ -58,6 +58,8 @@ public sealed partial class MainForm : Form
                 _uiThemeComboBox.SelectedItem = CurrentUiThemePalette;
                 _isUpdatingUiThemeSelection = false;
             }
+
+            ApplyMainActionButtonStyles();
         }
         finally
         {
