@@ -124,29 +124,10 @@ public sealed class ScanTests : IDisposable
     private static ScanSettings Settings(StoreTargetEntry first, StoreTargetEntry? second = null, int intervalMinutes = 0) =>
         new() { StoreTargets = second is null ? new[] { first } : new[] { first, second }, PingTimeoutMs = 300, ScanIntervalMinutes = intervalMinutes };
 
-    /// <summary>
-    /// One UI thread with its own message loop serves these tests, so the form's awaits and timers
-    /// continue there as they do in the program.
-    /// </summary>
-    private static readonly Lazy<SynchronizationContext> UiThread = new(() =>
-    {
-        var ready = new TaskCompletionSource<SynchronizationContext>();
-        var thread = new Thread(() =>
-        {
-            var context = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(context);
-            ready.SetResult(context);
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return ready.Task.Result;
-    });
-
     private static async Task RunOnUi(Func<Task> body)
     {
         var done = new TaskCompletionSource<bool>();
-        UiThread.Value.Post(async _ =>
+        TestUiThread.Context.Value.Post(async _ =>
         {
             try
             {
