@@ -6,6 +6,8 @@ using System.Windows.Forms;
 using StoreMonitor.Core;
 using StoreMonitor.Ui;
 
+using static StoreMonitor.Tests.TestForms;
+
 namespace StoreMonitor.Tests;
 
 /// <summary>
@@ -188,25 +190,8 @@ public sealed class AdminModeTests : IDisposable
 
     private static Task CheckUpdate(MainForm form) => (Task)Call(form, "CheckStoreMonitorUpdateAsync", false, false, false)!;
 
-    private MainForm CreateForm(string apiBaseUrl)
-    {
-        var context = new Program.RuntimeApiContext { ApiBaseUrl = apiBaseUrl, IsAdminMode = true };
-        var form = new MainForm(true, context);
-        Set(form, "_settingsPath", ScanSettings.GetDefaultPath(_folder));
-        Set(form, "_historyPath", StoreHistoryStore.GetDefaultPath(_folder));
-        Set(form, "_hourlyTelegramGraphStatePath", Path.Combine(_folder, "telegram-hourly-graph-state.json"));
-        Set(form, "_hourlyTelegramGraphLogPath", Path.Combine(_folder, "telegram-hourly-graph.log"));
-        return form;
-    }
-
-    private static object? Call(MainForm form, string name, params object?[] args) =>
-        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
-
-    private static T Get<T>(MainForm form, string name) =>
-        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
-
-    private static void Set(MainForm form, string name, object value) =>
-        typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, value);
+    private MainForm CreateForm(string apiBaseUrl) =>
+        CreateMainForm(_folder, new Program.RuntimeApiContext { ApiBaseUrl = apiBaseUrl, IsAdminMode = true });
 
     /// <summary>The test's own loopback HTTP server: answers every request with one status and JSON body.</summary>
     private sealed class LoopbackHttpServer : IDisposable

@@ -5,6 +5,8 @@ using System.Windows.Forms;
 using StoreMonitor.Core;
 using StoreMonitor.Ui;
 
+using static StoreMonitor.Tests.TestForms;
+
 namespace StoreMonitor.Tests;
 
 /// <summary>
@@ -152,23 +154,5 @@ public sealed class HistoryTests : IDisposable
     private static StoreSummarySnapshot Snapshot(DateTime timestamp, params (string Name, int Active, long Total, decimal Rate)[] stores) =>
         new(timestamp, stores.ToDictionary(store => store.Name, store => new StoreSummaryCount(store.Active, store.Total, store.Rate), StringComparer.OrdinalIgnoreCase), []);
 
-    private MainForm CreateForm()
-    {
-        var form = new MainForm(false, new Program.RuntimeApiContext { ApiBaseUrl = "http://127.0.0.1:9/", IsAdminMode = false });
-        // The profile's files go to this test's own folder.
-        Set(form, "_settingsPath", ScanSettings.GetDefaultPath(_folder));
-        Set(form, "_historyPath", DbPath);
-        Set(form, "_hourlyTelegramGraphStatePath", Path.Combine(_folder, "telegram-hourly-graph-state.json"));
-        Set(form, "_hourlyTelegramGraphLogPath", Path.Combine(_folder, "telegram-hourly-graph.log"));
-        return form;
-    }
-
-    private static object? Call(MainForm form, string name, params object?[] args) =>
-        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
-
-    private static T Get<T>(MainForm form, string name) =>
-        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
-
-    private static void Set(MainForm form, string name, object value) =>
-        typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, value);
+    private MainForm CreateForm() => CreateMainForm(_folder);
 }

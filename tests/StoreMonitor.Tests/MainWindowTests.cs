@@ -4,6 +4,8 @@ using System.Windows.Forms;
 using StoreMonitor.Core;
 using StoreMonitor.Ui;
 
+using static StoreMonitor.Tests.TestForms;
+
 namespace StoreMonitor.Tests;
 
 /// <summary>
@@ -121,21 +123,8 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal("A점", Assert.Single(form.GetConfiguredStores()).DisplayName);
     });
 
-    private static MainForm CreateForm(string folder)
-    {
-        var context = new Program.RuntimeApiContext { ApiBaseUrl = "http://127.0.0.1:9/", IsAdminMode = false };
-        var form = new MainForm(false, context);
-        // The profile's files go to the test's own folder.
-        Set(form, "_settingsPath", ScanSettings.GetDefaultPath(folder));
-        Set(form, "_historyPath", StoreHistoryStore.GetDefaultPath(folder));
-        Set(form, "_hourlyTelegramGraphStatePath", Path.Combine(folder, "telegram-hourly-graph-state.json"));
-        Set(form, "_hourlyTelegramGraphLogPath", Path.Combine(folder, "telegram-hourly-graph.log"));
-        return form;
-    }
+    private static MainForm CreateForm(string folder) => CreateMainForm(folder);
 
     private static DataGridView Grid(MainForm form) =>
         (DataGridView)typeof(MainForm).GetField("_targetGrid", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
-
-    private static void Set(MainForm form, string name, object value) =>
-        typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, value);
 }

@@ -5,6 +5,8 @@ using System.Windows.Forms;
 using StoreMonitor.Core;
 using StoreMonitor.Ui;
 
+using static StoreMonitor.Tests.TestForms;
+
 namespace StoreMonitor.Tests;
 
 /// <summary>
@@ -109,17 +111,8 @@ public sealed class ScanTests : IDisposable
         Assert.Contains("최대 1개 매장까지 허용되지만 설정된 매장은 2개", Get<TextBox>(form, "_logTextBox").Text);
     });
 
-    private MainForm CreateForm(int? maxStoreCount = null)
-    {
-        var context = new Program.RuntimeApiContext { ApiBaseUrl = "http://127.0.0.1:9/", IsAdminMode = false, MaxStoreCount = maxStoreCount };
-        var form = new MainForm(false, context);
-        // The profile's files go to this test's own folder.
-        Set(form, "_settingsPath", ScanSettings.GetDefaultPath(_folder));
-        Set(form, "_historyPath", StoreHistoryStore.GetDefaultPath(_folder));
-        Set(form, "_hourlyTelegramGraphStatePath", Path.Combine(_folder, "telegram-hourly-graph-state.json"));
-        Set(form, "_hourlyTelegramGraphLogPath", Path.Combine(_folder, "telegram-hourly-graph.log"));
-        return form;
-    }
+    private MainForm CreateForm(int? maxStoreCount = null) =>
+        CreateMainForm(_folder, new Program.RuntimeApiContext { ApiBaseUrl = "http://127.0.0.1:9/", IsAdminMode = false, MaxStoreCount = maxStoreCount });
 
     private static ScanSettings Settings(StoreTargetEntry first, StoreTargetEntry? second = null, int intervalMinutes = 0) =>
         new() { StoreTargets = second is null ? new[] { first } : new[] { first, second }, PingTimeoutMs = 300, ScanIntervalMinutes = intervalMinutes };
@@ -155,13 +148,4 @@ public sealed class ScanTests : IDisposable
 
     private static Task StartScan(MainForm form, ScanSettings settings, string reason) =>
         (Task)Call(form, "StartScanAsync", settings, reason, false)!;
-
-    private static object? Call(MainForm form, string name, params object?[] args) =>
-        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
-
-    private static T Get<T>(MainForm form, string name) =>
-        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
-
-    private static void Set(MainForm form, string name, object value) =>
-        typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, value);
 }

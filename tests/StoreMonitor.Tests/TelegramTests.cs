@@ -7,6 +7,8 @@ using StoreMonitor.Core;
 using StoreMonitor.Core.ProductOps;
 using StoreMonitor.Ui;
 
+using static StoreMonitor.Tests.TestForms;
+
 namespace StoreMonitor.Tests;
 
 /// <summary>
@@ -251,24 +253,5 @@ public sealed class TelegramTests : IDisposable
         return port;
     }
 
-    private MainForm CreateForm()
-    {
-        var context = new Program.RuntimeApiContext { ApiBaseUrl = "http://127.0.0.1:9/", IsAdminMode = false };
-        var form = new MainForm(false, context);
-        // The profile's files go to this test's own folder.
-        Set(form, "_settingsPath", ScanSettings.GetDefaultPath(_folder));
-        Set(form, "_historyPath", StoreHistoryStore.GetDefaultPath(_folder));
-        Set(form, "_hourlyTelegramGraphStatePath", Path.Combine(_folder, "telegram-hourly-graph-state.json"));
-        Set(form, "_hourlyTelegramGraphLogPath", Path.Combine(_folder, "telegram-hourly-graph.log"));
-        return form;
-    }
-
-    private static object? Call(MainForm form, string name, params object?[] args) =>
-        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
-
-    private static T Get<T>(MainForm form, string name) =>
-        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
-
-    private static void Set(MainForm form, string name, object value) =>
-        typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, value);
+    private MainForm CreateForm() => CreateMainForm(_folder);
 }
