@@ -28,8 +28,6 @@ sealed partial class AdminConsoleDialog : Form
             var responseBody = await response.Content.ReadAsStringAsync();
             EnsureSuccess(response, responseBody);
             var payload = DeserializeOrDefault<TelegramSyncUpdatesDto>(responseBody);
-            // The dashboard is reloaded quietly, so the user sees only the summary below.
-            await LoadTelegramDashboardAsync(showMessage: false);
             if (showMessage)
             {
                 // A body that deserializes to null still counts as success, because EnsureSuccess
@@ -40,6 +38,10 @@ sealed partial class AdminConsoleDialog : Form
                 MessageBox.Show(this, summary, "텔레그램", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }, "텔레그램 업데이트를 동기화하는 중입니다.");
+
+        // The dashboard is reloaded quietly after the busy block, since ExecuteBusyAsync would skip
+        // a nested busy call.
+        await LoadTelegramDashboardAsync(showMessage: false);
     }
 
     private async Task LoadSelectedScanSettingsAsync(bool showMessage)
@@ -74,7 +76,7 @@ sealed partial class AdminConsoleDialog : Form
             var payload = DeserializeOrDefault<AdminScanSettingsDto>(responseBody) ?? throw new InvalidOperationException("스캔 설정 응답을 읽지 못했습니다.");
             _settingsNameTextBox.Text = payload.SettingsName;
             _settingsNotesTextBox.Text = payload.Notes;
-            _scanSettingsJsonTextBox.Text = JsonSerializer.Serialize(payload.Settings, new JsonSerializerOptions { WriteIndented = true });
+            _scanSettingsJsonTextBox.Text = JsonSerializer.Serialize(payload.Settings, new JsonSerializerOptions { WriteIndented = true, Converters = { new TimeOnlyJsonConverter() } });
             _scanSettingsStatusLabel.Text = $"선택 API Key: {selectedItem.KeyName} / 마지막 저장: {payload.UpdatedAt:yyyy-MM-dd HH:mm:ss}";
             if (showMessage)
             {
@@ -493,7 +495,7 @@ sealed partial class AdminConsoleDialog : Form
             return JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true,
-                Converters = { new DateOnlyJsonConverter() }
+                Converters = { new DateOnlyJsonConverter(), new TimeOnlyJsonConverter() }
             });
         }
         catch

@@ -65,7 +65,7 @@ internal sealed partial class AdminConsoleDialog : Form
         string SettingsJson,
         string Notes);
 
-    internal sealed record AdminSaveProbePortPolicyRequestDto(
+    private sealed record AdminSaveProbePortPolicyRequestDto(
         IReadOnlyList<int> Ports,
         int RefreshIntervalSeconds,
         string Notes);

@@ -156,10 +156,11 @@ public sealed partial class MainForm : Form
 
     private void MinimizeToTray()
     {
-        Hide();
         // The window is removed from the taskbar so it appears only in the tray. RestoreFromTray
-        // undoes this.
+        // undoes this. It is set before Hide: changing it rebuilds the window, which would show a
+        // hidden one again.
         ShowInTaskbar = false;
+        Hide();
         RefreshTrayIconText();
         _trayIcon.Visible = true;
 

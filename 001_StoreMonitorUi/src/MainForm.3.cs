@@ -540,7 +540,7 @@ public sealed partial class MainForm : Form
         // Saving an empty or entirely invalid list is refused before any request is sent.
         if (normalized.Count == 0) throw new InvalidOperationException("저장할 포트가 없습니다.");
         using var client = _runtimeApiContext.CreateHttpClient();
-        using var content = new StringContent(JsonSerializer.Serialize(new AdminConsoleDialog.AdminSaveProbePortPolicyRequestDto(normalized, _probePortRefreshIntervalSeconds, sourceLabel + "에서 저장")), Encoding.UTF8, "application/json");
+        using var content = new StringContent(JsonSerializer.Serialize(new AdminSaveProbePortPolicyRequestDto(normalized, _probePortRefreshIntervalSeconds, sourceLabel + "에서 저장")), Encoding.UTF8, "application/json");
         using var response = await client.PutAsync("api/admin/probe-port-policy", content);
         var responseText = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException(string.IsNullOrWhiteSpace(ExtractJsonMessage(responseText)) ? $"포트 정책 저장에 실패했습니다. ({(int)response.StatusCode})" : ExtractJsonMessage(responseText));

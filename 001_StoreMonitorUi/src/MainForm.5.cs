@@ -315,6 +315,7 @@ public sealed partial class MainForm : Form
         analyticsMenu.DropDownItems.Add("일간", null, async (_, _) => await ShowRevenueUtilizationAnalyticsAsync(UtilizationGrouping.Daily));
         analyticsMenu.DropDownItems.Add("주간", null, async (_, _) => await ShowRevenueUtilizationAnalyticsAsync(UtilizationGrouping.Weekly));
         analyticsMenu.DropDownItems.Add("월간", null, async (_, _) => await ShowRevenueUtilizationAnalyticsAsync(UtilizationGrouping.Monthly));
+        analyticsMenu.DropDownItems.Add("매장별 하루 예상치", null, async (_, _) => await ShowDailyRevenueAnalyticsAsync());
         menu.Items.Add(analyticsMenu);
 
         var scanAnalyticsMenu = new ToolStripMenuItem("스캔 결과");

@@ -123,10 +123,7 @@ public sealed partial class MainForm : Form
         try
         {
             var retentionDays = GetHistoryRetentionDays();
-            // The scan's live-host rows wait in the cache (the snapshot itself carries none), so
-            // they are stored with it here.
-            var detailRows = _storeSummaryDetailRowsCache.TryGetValue(GetStoreSummarySnapshotCacheKey(snapshot.Timestamp), out var cachedRows) ? cachedRows : snapshot.DetailRows;
-            await StoreHistoryStore.UpsertSnapshotAsync(_historyPath, snapshot with { DetailRows = detailRows }, retentionDays);
+            await StoreHistoryStore.UpsertSnapshotAsync(_historyPath, snapshot, retentionDays);
         }
         catch (Exception ex)
         {

@@ -24,6 +24,12 @@ public sealed partial class MainForm : Form
         IReadOnlyList<int> Ports
     );
 
+    private sealed record AdminSaveProbePortPolicyRequestDto(
+        IReadOnlyList<int> Ports,
+        int RefreshIntervalSeconds,
+        string Notes
+    );
+
     private sealed class TelegramReportDialogState
     {
         public ComboBox weeklyFrequency = default!;

@@ -179,7 +179,11 @@ public sealed partial class MainForm : Form
                 {
                     snapshot.resultsGrid.Rows.Add(host.Address.ToString(), port, ProbePortCatalog.GetRole(port, snapshot.owner._priorityProbePortDescriptions));
                 }
-                snapshot.statusLabel.Text = $"검사 중: {host.Address} 완료 ({hostCount}개 호스트)";
+                // The last host's report can arrive after the scan has ended; the completion text stays.
+                if (isProbeScanning)
+                {
+                    snapshot.statusLabel.Text = $"검사 중: {host.Address} 완료 ({hostCount}개 호스트)";
+                }
             });
             try
             {

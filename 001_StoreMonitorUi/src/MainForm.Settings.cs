@@ -113,6 +113,9 @@ public sealed partial class MainForm : Form
         {
             await WriteSettingsFromInputsAsync();
             AppendLog("설정을 저장했습니다.");
+            // The saved retention applies at once: older rows leave scan-history.db and the page.
+            await ApplyHistoryRetentionAsync(GetHistoryRetentionDays());
+            await RefreshStoreSummaryDataAsync(reloadAvailableDates: true);
             if (showMessage)
             {
                 MessageBox.Show(this, $"설정을 저장했습니다.{Environment.NewLine}{_settingsPath}", "설정 저장", MessageBoxButtons.OK, MessageBoxIcon.Information);

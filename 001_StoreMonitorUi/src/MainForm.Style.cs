@@ -629,9 +629,8 @@ public sealed partial class MainForm
             ColumnCount = 1,
             RowCount = 2
         };
-        // The absolute title row takes no explicit height, while the value row takes all remaining
-        // space.
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute));
+        // The title row takes its label's height, while the value row takes all remaining space.
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
 
         layout.Controls.Add(ThemeRegistry.Mark(new Label

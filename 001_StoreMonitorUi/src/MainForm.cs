@@ -165,9 +165,7 @@ public sealed partial class MainForm : Form
                 RefreshStoreSummaryPageAsync();
             }
         };
-        // AutomaticDelay is in milliseconds, so whatever StoreSummaryPageSize holds is also the
-        // tooltip delay, and changing the page size changes the delay too.
-        _toolTip.AutomaticDelay = StoreSummaryPageSize;
+        _toolTip.AutomaticDelay = 500;
         _toolTip.ReshowDelay = 120;
         _toolTip.AutoPopDelay = 12000;
         _toolTip.ShowAlways = true;
@@ -241,14 +239,15 @@ public sealed partial class MainForm : Form
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
-            RowCount = 3,
+            RowCount = 4,
             BackColor = BackColor,
             Margin = Padding.Empty
         }, UiThemeRole.WindowSurface);
-        // Rows: metric tiles (auto), history grid (takes the leftover height), run log (fixed
-        // 180).
+        // Rows: metric tiles (auto), history grid and live results (share the leftover height),
+        // run log (fixed 180).
         rightLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        rightLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        rightLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 60F));
+        rightLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 40F));
         rightLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 180F));
         rightPane.Controls.Add(rightLayout);
         _rootSplitContainer.Panel2.Controls.Add(rightPane);
@@ -1029,9 +1028,7 @@ public sealed partial class MainForm : Form
         _resultsGrid.Columns["seen"].Width = 130;
         resultsLayout.Controls.Add(_resultsGrid, 0, 1);
         resultsCard.Controls.Add(resultsLayout);
-        // The live results grid is built and filled, but its card is never added to the layout, so
-        // it is never on screen.
-        resultsCard.Visible = false;
+        rightLayout.Controls.Add(resultsCard, 0, 2);
 
         var launchDebugLogCard = CreateCardPanel(new Padding(14));
         var launchDebugLogCardLayout = new TableLayoutPanel
@@ -1058,7 +1055,7 @@ public sealed partial class MainForm : Form
         launchDebugLogCard.Controls.Add(launchDebugLogCardLayout);
         launchDebugLogCard.Margin = Padding.Empty;
 
-        rightLayout.Controls.Add(launchDebugLogCard, 0, 2);
+        rightLayout.Controls.Add(launchDebugLogCard, 0, 3);
 
         _scheduleTimer.Tick += async (_, _) => await OnScheduleTimerTickAsync();
         _hourlyTelegramGraphTimer.Tick += async (_, _) => await OnHourlyTelegramGraphTimerTickAsync();

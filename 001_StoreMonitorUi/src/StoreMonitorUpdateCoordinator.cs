@@ -20,7 +20,7 @@ internal sealed class StoreMonitorUpdateSnapshot
 /// </summary>
 internal static class StoreMonitorUpdateCoordinator
 {
-    internal const string DefaultUpdateUrl = "https://update.storemonitor.co.kr/storemonitor/release.json";
+    internal const string DefaultUpdateUrl = "https://www.vendor.example/storemonitor/release.json";
     internal const string UpdateUrlEnvironmentVariable = "STOREMONITOR_UPDATE_URL";
 
     private sealed record ReleaseInfoDto(string? Version, string? ReleaseId, string? DownloadUrl);

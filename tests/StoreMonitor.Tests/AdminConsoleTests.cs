@@ -153,6 +153,56 @@ public class AdminConsoleTests
     }
 
     [Fact]
+    public void StoredScanSettingsWithDailyTimesLoadAsTextAndSaveBackUnchanged()
+    {
+        const string stored = """
+            {"status":"ok","apiKeyId":7,"settingsName":"점포","notes":"","schemaVersion":1,"updatedAt":"2026-01-02T00:00:00+00:00",
+             "settings":{"dailyScanTimes":["09:00","18:30:00"]}}
+            """;
+        using var server = new AdminApiStub((method, path) => (method, path) == ("GET", "api/admin/api-keys/7/scan-settings") ? (200, stored) : AdminApi(method, path));
+        RunDialog(server, async dialog =>
+        {
+            SelectFirstKey(dialog);
+            // The button's load ends on a modal notice; the load itself runs without it.
+            await Invoke(dialog, "LoadSelectedScanSettingsAsync", false);
+            var text = Field<TextBox>(dialog, "_scanSettingsJsonTextBox").Text;
+            Assert.Contains("\"09:00:00\"", text);
+            Assert.Contains("\"18:30:00\"", text);
+
+            Click(ButtonIn(dialog, "스캔 설정", "저장"));
+            await WaitFor(() => server.Count("PUT", "api/admin/api-keys/7/scan-settings") == 1 && !Field<bool>(dialog, "_isBusy"));
+            using var body = System.Text.Json.JsonDocument.Parse(server.LastBody("PUT", "api/admin/api-keys/7/scan-settings"));
+            var saved = ScanSettings.FromJson(body.RootElement.GetProperty("SettingsJson").GetString()!, "test");
+            Assert.Equal([new TimeOnly(9, 0), new TimeOnly(18, 30)], saved.DailyScanTimes);
+        });
+    }
+
+    [Fact]
+    public void TelegramSyncReloadsRecipientsAfterItsRequest()
+    {
+        var bound = TelegramJson.Replace("\"botConfigured\":false,\"botUsername\":\"\"", "\"botConfigured\":true,\"botUsername\":\"storebot\"");
+        var afterSync = bound.Replace("\"recipients\":[{", "\"recipients\":[{\"recipientId\":2,\"apiKeyId\":7,\"chatId\":\"777\",\"displayName\":\"새 점주\",\"isActive\":true},{");
+        var synced = false;
+        using var server = new AdminApiStub((method, path) => (method, path) switch
+        {
+            ("POST", "api/admin/telegram/sync-updates") => (200, (synced = true) ? """{"status":"ok","processedCount":1,"boundCount":1,"ignoredCount":0}""" : Ok),
+            ("GET", "api/admin/telegram/dashboard") => (200, synced ? afterSync : bound),
+            _ => AdminApi(method, path)
+        });
+        RunDialog(server, async dialog =>
+        {
+            await OpenTab(dialog, server, "텔레그램", "api/admin/telegram/dashboard");
+            Assert.Equal(1, Field<DataGridView>(dialog, "_telegramRecipientsGrid").Rows.Count);
+
+            await Invoke(dialog, "SyncTelegramUpdatesAsync", false);
+
+            Assert.Equal(2, server.Count("GET", "api/admin/telegram/dashboard"));
+            Assert.Equal(2, Field<DataGridView>(dialog, "_telegramRecipientsGrid").Rows.Count);
+            Assert.StartsWith("봇 @storebot", Field<Label>(dialog, "_telegramStatusLabel").Text);
+        });
+    }
+
+    [Fact]
     public void ProbePortPolicySaveSendsParsedPortsAndReloads()
     {
         using var server = new AdminApiStub(AdminApi);
@@ -251,6 +301,9 @@ public class AdminConsoleTests
         grid.CurrentCell = grid.Rows[0].Cells[0];
         grid.Rows[0].Selected = true;
     }
+
+    private static Task Invoke(AdminConsoleDialog dialog, string name, params object[] args)
+        => (Task)typeof(AdminConsoleDialog).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, args)!;
 
     private static T Field<T>(AdminConsoleDialog dialog, string name)
         => (T)typeof(AdminConsoleDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;

@@ -77,6 +77,7 @@ public sealed class AdminModeTests : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         string? saveStatus = null;
+        string? probeStatus = null;
         try
         {
             RunOnUiThread(async () =>
@@ -101,7 +102,8 @@ public sealed class AdminModeTests : IDisposable
                             ButtonOf("검사 시작").PerformClick();
                             step++;
                             break;
-                        case 1 when grid.Rows.Count > 0:
+                        case 1 when grid.Rows.Count > 0 && dialog.Controls.OfType<Button>().Any(button => button.Text == "검사 시작"):
+                            probeStatus = labels.Single(label => label.Text.StartsWith("검사 ")).Text;
                             grid.ClearSelection();
                             grid.Rows[0].Selected = true;
                             ButtonOf("선택 포트 추가").PerformClick();
@@ -127,6 +129,7 @@ public sealed class AdminModeTests : IDisposable
             listener.Stop();
         }
 
+        Assert.StartsWith("검사 완료: 열린 포트가 있는 호스트 1개", probeStatus);
         // The server save goes nowhere (nothing listens on port 9); the local settings keep the list.
         Assert.StartsWith("서버 정책 저장 실패", saveStatus);
         var saved = await ScanSettings.LoadAsync(ScanSettings.GetDefaultPath(_folder));

@@ -70,21 +70,61 @@ public sealed class HistoryTests : IDisposable
     });
 
     [Fact]
-    public void RetentionPrunesSnapshotsOlderThanItsDaysAndZeroKeepsAll() => TestUiThread.Run(async () =>
+    public void SavedRetentionPrunesOlderSnapshotsAtOnceAndZeroKeepsAll() => TestUiThread.Run(async () =>
     {
         using var form = CreateForm();
+        Assert.Null(form.TryCommitTargetEditor(null, new StoreTargetEntry("A점", "127.0.0.1", "127.0.0.9")));
         var old = Snapshot(DateTime.Now.AddDays(-10), ("A점", 1, 10, 0m));
         var recent = Snapshot(DateTime.Now.AddDays(-1), ("A점", 2, 10, 0m));
         await StoreHistoryStore.UpsertSnapshotAsync(DbPath, old, 0);
         await StoreHistoryStore.UpsertSnapshotAsync(DbPath, recent, 0);
-        await (Task)Call(form, "ApplyHistoryRetentionAsync", 0)!;
+        var retention = Get<NumericUpDown>(form, "_historyRetentionNumeric");
+        retention.Value = 0;
+        await form.SaveSettingsAsync(showMessage: false);
         Assert.Equal(2, (await StoreHistoryStore.LoadSummaryPageAsync(DbPath, 0, null, 0, 20)).TotalCount);
 
-        await (Task)Call(form, "ApplyHistoryRetentionAsync", 7)!;
+        retention.Value = 7;
+        await form.SaveSettingsAsync(showMessage: false);
 
         var page = await StoreHistoryStore.LoadSummaryPageAsync(DbPath, 0, null, 0, 20);
         Assert.Equal(recent.Timestamp, Assert.Single(page.Snapshots).Timestamp);
+        Assert.Equal(1, Get<DataGridView>(form, "_storeSummaryGrid").Rows.Count);
     });
+
+    [Fact]
+    public void HistoryMenuOpensTheDailyProjectionOfStoredScans() => TestUiThread.Run(async () =>
+    {
+        using var form = CreateForm();
+        Assert.Null(form.TryCommitTargetEditor(null, new StoreTargetEntry("A점", "127.0.0.1", "127.0.0.10", HourlyRate: 1200m)));
+        await StoreHistoryStore.UpsertSnapshotAsync(DbPath, Snapshot(DateTime.Today.AddMinutes(1), ("A점", 2, 10, 1200m)), 0);
+        await StoreHistoryStore.UpsertSnapshotAsync(DbPath, Snapshot(DateTime.Today.AddMinutes(31), ("A점", 4, 10, 1200m)), 0);
+        await (Task)Call(form, "RefreshStoreSummaryDataAsync", true, false, false)!;
+        var menu = Get<ContextMenuStrip>(form, "_storeSummaryContextMenu");
+        var entry = ((ToolStripMenuItem)menu.Items[3]).DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "매장별 하루 예상치");
+        string[]? row = null;
+        // The dialog is modal: a timer on the same UI thread reads it and closes it.
+        using var driver = new System.Windows.Forms.Timer { Interval = 100 };
+        driver.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(candidate => candidate.Text.StartsWith("매장별 하루 예상치"));
+            if (dialog is null) return;
+            driver.Stop();
+            var grid = Descendants(dialog).OfType<DataGridView>().Single();
+            row = grid.Rows[0].Cells.Cast<DataGridViewCell>().Select(cell => cell.Value?.ToString() ?? "").ToArray();
+            dialog.Close();
+        };
+        driver.Start();
+
+        entry.PerformClick();
+        for (var i = 0; i < 300 && row is null; i++) await Task.Delay(50);
+
+        // Two samples 30 minutes apart average 3 of 10 active: 3 x 1200 x 24 = 86,400 a day.
+        Assert.NotNull(row);
+        Assert.Equal(("A점", "3.0", "86,400원", "2"), (row![0], row[3], row[10], row[11]));
+    });
+
+    private static IEnumerable<Control> Descendants(Control root)
+        => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
     [Fact]
     public async Task NewDatabaseTakesInTheOlderJsonHistory()

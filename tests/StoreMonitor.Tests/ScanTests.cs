@@ -43,6 +43,8 @@ public sealed class ScanTests : IDisposable
         var ips = Get<DataGridView>(form, "_resultsGrid").Rows.Cast<DataGridViewRow>()
             .Where(row => !row.IsNewRow).Select(row => row.Cells["ip"].Value?.ToString()).ToList();
         Assert.Contains("127.0.0.2", ips);
+        // The live results card is part of the window's layout.
+        Assert.Same(form, Get<DataGridView>(form, "_resultsGrid").FindForm());
         Assert.EndsWith("/ 2", Get<Label>(form, "_summaryValueLabel").Text);
         Assert.NotEqual("-", Get<Label>(form, "_lastScanValueLabel").Text);
         Assert.Equal("대기 중", Get<Label>(form, "_statusValueLabel").Text);
