@@ -7,6 +7,8 @@ using System.Windows.Forms;
 using StoreMonitor.Core;
 using StoreMonitor.Ui;
 
+using static StoreMonitor.Tests.TestForms;
+
 namespace StoreMonitor.Tests;
 
 public class AdminConsoleTests
@@ -312,9 +314,6 @@ public class AdminConsoleTests
         => Descendants(Descendants(dialog).OfType<TabPage>().Single(page => page.Text == tabText))
             .OfType<Button>()
             .Single(button => button.Text.Contains(buttonText));
-
-    private static IEnumerable<Control> Descendants(Control root)
-        => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
     private static void Click(Button button)
     {

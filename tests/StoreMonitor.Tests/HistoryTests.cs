@@ -123,9 +123,6 @@ public sealed class HistoryTests : IDisposable
         Assert.Equal(("A점", "3.0", "86,400원", "2"), (row![0], row[3], row[10], row[11]));
     });
 
-    private static IEnumerable<Control> Descendants(Control root)
-        => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
-
     [Fact]
     public async Task NewDatabaseTakesInTheOlderJsonHistory()
     {

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Windows.Forms;
 using StoreMonitor.Core;
 using StoreMonitor.Ui;
 
@@ -29,4 +30,7 @@ internal static class TestForms
 
     internal static void Set(MainForm form, string name, object value) =>
         typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, value);
+
+    internal static IEnumerable<Control> Descendants(Control root)
+        => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 }
