@@ -139,6 +139,8 @@ public sealed partial class MainForm : Form
         foreach (var store in analysis.Stores.OrderByDescending(store => store.EstimatedDailyTotalRevenue))
         {
             var card = CreateCardPanel(new Padding(12));
+            // A filled child of the flow panel loses its fixed size, so the card is not docked.
+            card.Dock = DockStyle.None;
             card.Size = new Size(190, 86);
             card.Margin = new Padding(0, 0, 12, 12);
 
@@ -180,6 +182,9 @@ public sealed partial class MainForm : Form
                 Font = new Font("Segoe UI", 8.25f)
             }, 0, 2);
 
+            // The card is at least 190 x 86 and grows where its three lines need more room.
+            var needed = layout.GetPreferredSize(Size.Empty);
+            card.Size = new Size(Math.Max(card.Width, needed.Width + card.Padding.Horizontal), Math.Max(card.Height, needed.Height + card.Padding.Vertical));
             card.Controls.Add(layout);
             host.Controls.Add(card);
         }

@@ -102,6 +102,7 @@ public sealed class HistoryTests : IDisposable
         var menu = Get<ContextMenuStrip>(form, "_storeSummaryContextMenu");
         var entry = ((ToolStripMenuItem)menu.Items[3]).DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "매장별 하루 예상치");
         string[]? row = null;
+        var cardLineShows = false;
         // The dialog is modal: a timer on the same UI thread reads it and closes it.
         using var driver = new System.Windows.Forms.Timer { Interval = 100 };
         driver.Tick += (_, _) =>
@@ -111,6 +112,8 @@ public sealed class HistoryTests : IDisposable
             driver.Stop();
             var grid = Descendants(dialog).OfType<DataGridView>().Single();
             row = grid.Rows[0].Cells.Cast<DataGridViewCell>().Select(cell => cell.Value?.ToString() ?? "").ToArray();
+            var cardLine = Descendants(dialog).OfType<Label>().Single(label => label.Text == "PC 86,400원 · 먹거리 0원 · 평균 30.0%");
+            cardLineShows = cardLine.Parent!.ClientRectangle.Contains(cardLine.Bounds);
             dialog.Close();
         };
         driver.Start();
@@ -121,6 +124,7 @@ public sealed class HistoryTests : IDisposable
         // Two samples 30 minutes apart average 3 of 10 active: 3 x 1200 x 24 = 86,400 a day.
         Assert.NotNull(row);
         Assert.Equal(("A점", "3.0", "86,400원", "2"), (row![0], row[3], row[10], row[11]));
+        Assert.True(cardLineShows, "the store card's last line lies outside the card");
     });
 
     [Fact]
