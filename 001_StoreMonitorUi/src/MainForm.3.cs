@@ -170,21 +170,21 @@ public sealed partial class MainForm : Form
             // Each send button disables itself while its send runs, so double clicks cannot start
             // duplicate sends; failures are logged and shown over the dialog instead of
             // propagating.
-            try { _ = await SendTelegramReportNowAsync("recent"); }
+            try { MessageBox.Show(dialog, await SendTelegramReportNowAsync("recent"), "텔레그램 수동 전송", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             catch (Exception exception) { AppendLog("최근 24시간 수동 보고서 전송 실패: " + exception.Message); MessageBox.Show(dialog, exception.Message, "전송 실패", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             finally { recentSendButton.Enabled = true; }
         };
         weeklySend.Click += async (_, _) =>
         {
             weeklySend.Enabled = false;
-            try { _ = await SendTelegramReportNowAsync("weekly"); }
+            try { MessageBox.Show(dialog, await SendTelegramReportNowAsync("weekly"), "텔레그램 수동 전송", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             catch (Exception exception) { AppendLog("주간 수동 보고서 전송 실패: " + exception.Message); MessageBox.Show(dialog, exception.Message, "전송 실패", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             finally { weeklySend.Enabled = true; }
         };
         monthlySend.Click += async (_, _) =>
         {
             monthlySend.Enabled = false;
-            try { _ = await SendTelegramReportNowAsync("monthly"); }
+            try { MessageBox.Show(dialog, await SendTelegramReportNowAsync("monthly"), "텔레그램 수동 전송", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             catch (Exception exception) { AppendLog("월간 수동 보고서 전송 실패: " + exception.Message); MessageBox.Show(dialog, exception.Message, "전송 실패", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             finally { monthlySend.Enabled = true; }
         };
@@ -252,7 +252,8 @@ public sealed partial class MainForm : Form
         {
             // The cutoff is the start of the current hour in local time. Example: a send at 14:37
             // uses 14:00, which is also shown in each page caption.
-            var cutoff = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0, DateTime.Now.Kind);
+            var now = DateTime.Now;
+            var cutoff = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, now.Kind);
             foreach (var recentPage in await CreateTelegramRecent24HourScanGraphPagesAsync(cutoff))
             {
                 lastStatus = await Program.SendCurrentProductOpsTelegramGraphAsync(recentPage.Caption + $" ({cutoff:HH:mm} 기준)", recentPage.Image, imagePath: null, allowBuiltInFallback: true, messageContextKey: "graph-image");

@@ -152,7 +152,7 @@ public sealed partial class MainForm : Form
         return snapshot;
     }
 
-    private void OnStoreSummaryGridCellDoubleClick(object? sender, DataGridViewCellEventArgs e)
+    private async void OnStoreSummaryGridCellDoubleClick(object? sender, DataGridViewCellEventArgs e)
     {
         if (e.RowIndex < 0)
         {
@@ -162,7 +162,14 @@ public sealed partial class MainForm : Form
         if (_storeSummaryGrid.Rows[e.RowIndex].Tag is StoreSummarySnapshot snapshot)
         {
             var selectedStoreName = GetSummaryStoreNameForColumn(e.ColumnIndex);
-            _ = ShowSnapshotDetailsAsync(snapshot, selectedStoreName);
+            try
+            {
+                await ShowSnapshotDetailsAsync(snapshot, selectedStoreName);
+            }
+            catch (Exception ex)
+            {
+                AppendLog("이력 상세 로드 실패: " + ex.Message);
+            }
         }
     }
 
@@ -569,9 +576,12 @@ public sealed partial class MainForm : Form
         // read it can tell these changes apart from user picks.
         _suppressStoreSummaryDateFilterActivation = true;
         // The last entry of the date list becomes MinDate and the first entry, raised to at least
-        // today, becomes MaxDate; the value was clamped into that same range just above.
-        _storeSummaryDatePicker.MinDate = newestDate;
+        // today, becomes MaxDate; the value was clamped into that same range just above. MinDate is
+        // lowered first, so a new range that lies wholly after the old one never has MinDate
+        // above the old MaxDate.
+        _storeSummaryDatePicker.MinDate = DateTimePicker.MinimumDateTime;
         _storeSummaryDatePicker.MaxDate = oldestDate;
+        _storeSummaryDatePicker.MinDate = newestDate;
         if (_storeSummaryDatePicker.Value.Date != pickerValue.Date)
         {
             _storeSummaryDatePicker.Value = pickerValue;

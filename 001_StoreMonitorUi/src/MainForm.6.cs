@@ -636,19 +636,19 @@ public sealed partial class MainForm : Form
         layout.Controls.Add(CreateWrappedDescriptionLabel($"선택한 날짜의 스캔 이력을 바탕으로 매장별 하루 예상 매출을 계산합니다. 추정 간격 {analysis.AssumedIntervalMinutes}분"), 0, 1);
         layout.Controls.Add(CreateStoreProjectionSummaryPanel(analysis), 0, 2);
 
-        // SplitterDistance is set before the container is docked into the dialog and sized, so the
-        // 330 starts out relative to the control's default size.
+        // SplitterDistance is set once the dialog is shown and the container has its docked size,
+        // so the chart gets its 330 px instead of a value clamped to the control's default size.
         var splitContainer = new SplitContainer
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
             BackColor = BackColor,
-            SplitterWidth = 6,
-            SplitterDistance = 330
+            SplitterWidth = 6
         };
         splitContainer.Panel1.Controls.Add(CreateStoreProjectionChart(analysis));
         splitContainer.Panel2.Controls.Add(CreateStoreProjectionGrid(analysis));
         layout.Controls.Add(splitContainer, 0, 3);
+        dialog.Shown += (_, _) => splitContainer.SplitterDistance = 330;
 
         dialog.ShowDialog(this);
     }

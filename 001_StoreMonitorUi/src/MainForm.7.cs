@@ -156,10 +156,10 @@ public sealed partial class MainForm
                 // The 72 px left margin holds the axis labels drawn at x = 6. The remaining
                 // margins leave room for the top label and the x-axis area.
                 var plotRect = new Rectangle(72, 28, bounds.Width - 96, bounds.Height - 94);
-                var font = new Font("Segoe UI", 8f);
-                var gridPen = new Pen(uiThemePalette.ChartGridLineColor);
-                var axisPen = new Pen(uiThemePalette.ChartBorderColor, 1.2f);
-                var textBrush = new SolidBrush(uiThemePalette.GridForeground);
+                using var font = new Font("Segoe UI", 8f);
+                using var gridPen = new Pen(uiThemePalette.ChartGridLineColor);
+                using var axisPen = new Pen(uiThemePalette.ChartBorderColor, 1.2f);
+                using var textBrush = new SolidBrush(uiThemePalette.GridForeground);
 
                 for (var step = 0; step <= 5; step++)
                 {
@@ -234,6 +234,7 @@ public sealed partial class MainForm
 
             root.Controls.Add(legend, 0, 0);
             root.Controls.Add(chartHost, 0, 1);
+            root.Disposed += (_, _) => toolTip.Dispose();
             return root;
         }
 

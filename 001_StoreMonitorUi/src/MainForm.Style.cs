@@ -383,8 +383,8 @@ public sealed partial class MainForm
         grid.DefaultCellStyle.SelectionForeColor = useHeaderStripPalette ? palette.GridHeaderForeground : palette.GridSelectionForeground;
         grid.ColumnHeadersDefaultCellStyle.BackColor = palette.GridHeaderBackground;
         grid.ColumnHeadersDefaultCellStyle.ForeColor = palette.GridHeaderForeground;
-        grid.RowsDefaultCellStyle.SelectionBackColor = palette.GridSelectionBackground;
-        grid.RowsDefaultCellStyle.SelectionForeColor = palette.GridSelectionForeground;
+        grid.RowsDefaultCellStyle.SelectionBackColor = grid.DefaultCellStyle.SelectionBackColor;
+        grid.RowsDefaultCellStyle.SelectionForeColor = grid.DefaultCellStyle.SelectionForeColor;
     }
 
     private static void ApplyThemedButtonStyle(Button button, UiThemeRole role)

@@ -56,8 +56,14 @@ public sealed class HistoryTests : IDisposable
             Assert.Equal(("A점", "127.0.0.2", 1000m), (row.StoreName, row.IpAddress, row.HourlyRate));
 
             await (Task)Call(form, "DeleteStoreHistorySnapshotAsync", second.Snapshots[0].Timestamp)!;
+            // The picker still holds the range of an earlier day, wholly before today's history.
+            var picker = Get<DateTimePicker>(form, "_storeSummaryDatePicker");
+            picker.MinDate = DateTime.Today.AddDays(-3);
+            picker.MaxDate = DateTime.Today.AddDays(-2);
             await (Task)Call(form, "RefreshStoreSummaryDataAsync", true, false, false)!;
 
+            Assert.Equal((DateTime.Today, DateTime.Today), (picker.MinDate, picker.MaxDate));
+            Assert.False(Get<bool>(form, "_suppressStoreSummaryDateFilterActivation"));
             Assert.Equal(1, grid.Rows.Count);
             var left = await StoreHistoryStore.LoadSummaryPageAsync(DbPath, 0, null, 0, 20);
             Assert.Equal(first.Snapshots[0].Timestamp, Assert.Single(left.Snapshots).Timestamp);
