@@ -60,8 +60,7 @@ public sealed partial class MainForm : Form
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
             BackColor = BackColor,
-            SplitterWidth = 6,
-            SplitterDistance = 390
+            SplitterWidth = 6
         };
 
         var topGrid = new TableLayoutPanel
@@ -117,6 +116,9 @@ public sealed partial class MainForm : Form
         split.Panel1.Controls.Add(topGrid);
         split.Panel2.Controls.Add(CreateRevenueUtilizationGrid(revenueMetrics, utilizationBuckets, storeNames));
         layout.Controls.Add(split, 0, 2);
+        // Set once shown, when the container has its docked size; set earlier it would be clamped to
+        // the control's default size.
+        dialog.Shown += (_, _) => split.SplitterDistance = 390;
 
         dialog.ShowDialog(this);
         return requestedDate;
@@ -566,8 +568,7 @@ public sealed partial class MainForm : Form
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
             BackColor = BackColor,
-            SplitterWidth = 6,
-            SplitterDistance = 440
+            SplitterWidth = 6
         };
 
         split.Panel1.Controls.Add(CreateAnalyticsChartControl(
@@ -582,6 +583,9 @@ public sealed partial class MainForm : Form
             valueSuffix));
         split.Panel2.Controls.Add(CreateAnalyticsGrid(buckets, storeNames, isPercentage));
         layout.Controls.Add(split, 0, 2);
+        // Set once shown, when the container has its docked size; set earlier it would be clamped to
+        // the control's default size.
+        dialog.Shown += (_, _) => split.SplitterDistance = 440;
 
         dialog.ShowDialog(this);
         return requestedDate;

@@ -274,14 +274,19 @@ public sealed partial class MainForm : Form
         {
             // Pooled connections would keep the old database open while it is replaced.
             SqliteConnection.ClearAllPools();
-            var replacesDatabase = File.Exists(Path.Combine(sourceDirectory, "scan-history.db"));
+            // A folder with only the older JSON history replaces the database too: the current one is
+            // set aside, so the reload below builds a new one from that JSON.
+            var importsLegacyHistory = !File.Exists(Path.Combine(sourceDirectory, "scan-history.db"))
+                && File.Exists(Path.Combine(sourceDirectory, "scan-history.json"));
+            var replacesDatabase = File.Exists(Path.Combine(sourceDirectory, "scan-history.db")) || importsLegacyHistory;
             var backupDirectory = Path.Combine(targetDirectory, "import-backup", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             var copiedCount = 0;
             foreach (var name in fileNames)
             {
                 var sourcePath = Path.Combine(sourceDirectory, name);
                 var targetPath = Path.Combine(targetDirectory, name);
-                var isJournal = name.EndsWith("-wal", StringComparison.OrdinalIgnoreCase) || name.EndsWith("-shm", StringComparison.OrdinalIgnoreCase);
+                var isJournal = name.EndsWith("-wal", StringComparison.OrdinalIgnoreCase) || name.EndsWith("-shm", StringComparison.OrdinalIgnoreCase)
+                    || (importsLegacyHistory && name == "scan-history.db");
                 if (File.Exists(targetPath) && (File.Exists(sourcePath) || (isJournal && replacesDatabase)))
                 {
                     Directory.CreateDirectory(backupDirectory);
@@ -296,7 +301,8 @@ public sealed partial class MainForm : Form
                 else if (isJournal && replacesDatabase && File.Exists(targetPath))
                 {
                     // The old journal belongs to the replaced database and must not be replayed
-                    // into the imported one.
+                    // into the imported one; with only JSON history coming in, the old database
+                    // itself goes the same way (its copy is in the backup).
                     File.Delete(targetPath);
                 }
             }

@@ -97,12 +97,19 @@ public sealed class MainWindowTests : IDisposable
         Directory.CreateDirectory(profile);
         await new ScanSettings { StoreTargets = [new StoreTargetEntry("예전점", "127.0.0.1", "127.0.0.30")], ScanIntervalMinutes = 15 }
             .SaveAsync(ScanSettings.GetDefaultPath(source));
+        // The old folder has only the older JSON history; the profile already has a database.
+        File.WriteAllText(Path.Combine(source, "scan-history.json"),
+            """{"Snapshots":[{"Timestamp":"2024-01-05T10:00:00","Results":{"예전점":{"ActiveCount":3,"TotalCount":10,"HourlyRate":900}},"DetailRows":[]}]}""");
         await new ScanSettings().SaveAsync(ScanSettings.GetDefaultPath(profile));
+        await StoreHistoryStore.UpsertSnapshotAsync(StoreHistoryStore.GetDefaultPath(profile),
+            new StoreSummarySnapshot(DateTime.Now, new Dictionary<string, StoreSummaryCount> { ["A점"] = new(1, 5, 0m) }, []), 0);
         using var form = CreateForm(profile);
 
         var copied = await form.ImportWorkspaceFromFolderAsync(source);
 
-        Assert.Equal(1, copied);
+        Assert.Equal(2, copied);
+        var history = await StoreHistoryStore.LoadSummaryPageAsync(StoreHistoryStore.GetDefaultPath(profile), 0, null, 0, 20);
+        Assert.Equal(new DateTime(2024, 1, 5, 10, 0, 0), Assert.Single(history.Snapshots).Timestamp);
         Assert.Equal("예전점", Assert.Single(form.GetConfiguredStores()).DisplayName);
         Assert.Equal(15, form.BuildSettingsFromInputs().ScanIntervalMinutes);
         Assert.Equal("예전점", Assert.Single((await ScanSettings.LoadAsync(ScanSettings.GetDefaultPath(profile))).StoreTargets).StoreName);
