@@ -8,7 +8,7 @@ public sealed record NetworkTarget(
     IPAddress EndAddress,
     string Source,
     string StoreName = "",
-    string ManagementProgram = "없음",
+    string ManagementProgram = ManagementProgramCatalog.None,
     string? CidrNotation = null,
     IReadOnlyList<int>? ProbePorts = null,
     decimal HourlyRate = 0m)
@@ -44,7 +44,7 @@ public sealed record NetworkTarget(
         string endIp,
         string source = "사용자 지정",
         string storeName = "",
-        string managementProgram = "없음",
+        string managementProgram = ManagementProgramCatalog.None,
         IReadOnlyList<int>? probePorts = null,
         decimal hourlyRate = 0m)
     {
@@ -73,7 +73,7 @@ public sealed record NetworkTarget(
         string cidr,
         string source = "사용자 지정",
         string storeName = "",
-        string managementProgram = "없음",
+        string managementProgram = ManagementProgramCatalog.None,
         IReadOnlyList<int>? probePorts = null,
         decimal hourlyRate = 0m)
     {

@@ -97,7 +97,7 @@ public sealed class ScanSettings
     {
         if (!File.Exists(path))
         {
-            var defaults = CreateFromFileOptions(null);
+            var defaults = CreateFromFileModel(null);
             Validate(defaults, path);
             return defaults;
         }
@@ -114,16 +114,15 @@ public sealed class ScanSettings
             Directory.CreateDirectory(directory);
         }
 
-        var json = ToJson();
-        await File.WriteAllTextAsync(path, json, cancellationToken);
+        await File.WriteAllTextAsync(path, ToJson(), cancellationToken);
     }
 
     public static ScanSettings FromJson(string json, string source = "JSON")
     {
-        var fileOptions = string.IsNullOrWhiteSpace(json)
+        var fileModel = string.IsNullOrWhiteSpace(json)
             ? null
             : JsonSerializer.Deserialize<ScanSettingsFile>(json, LoadOptions);
-        var settings = CreateFromFileOptions(fileOptions);
+        var settings = CreateFromFileModel(fileModel);
         Validate(settings, source);
         return settings;
     }
@@ -131,8 +130,7 @@ public sealed class ScanSettings
     public string ToJson()
     {
         Validate(this, "현재 설정");
-        var fileOptions = ToFileModel();
-        return JsonSerializer.Serialize(fileOptions, SaveOptions);
+        return JsonSerializer.Serialize(ToFileModel(), SaveOptions);
     }
 
     public ScanSettings WithOverrides(
@@ -189,13 +187,13 @@ public sealed class ScanSettings
         return updated;
     }
 
-    private static IReadOnlyList<StoreTargetEntry> NormalizeStoreTargets(ScanSettingsFile? fileOptions)
+    private static IReadOnlyList<StoreTargetEntry> NormalizeStoreTargets(ScanSettingsFile? fileModel)
     {
-        var legacyTargets = new List<StoreTargetEntry>();
+        var fileTargets = new List<StoreTargetEntry>();
 
-        if (fileOptions?.StoreTargets is not null)
+        if (fileModel?.StoreTargets is not null)
         {
-            foreach (var item in fileOptions.StoreTargets)
+            foreach (var item in fileModel.StoreTargets)
             {
                 if (item is null)
                 {
@@ -206,7 +204,7 @@ public sealed class ScanSettings
                 var probePorts = NormalizeProbePorts(item.ProbePorts);
                 if (!string.IsNullOrWhiteSpace(item.StartIp) || !string.IsNullOrWhiteSpace(item.EndIp))
                 {
-                    legacyTargets.Add(new StoreTargetEntry(
+                    fileTargets.Add(new StoreTargetEntry(
                         item.StoreName?.Trim() ?? string.Empty,
                         item.StartIp?.Trim() ?? string.Empty,
                         item.EndIp?.Trim() ?? string.Empty,
@@ -232,7 +230,7 @@ public sealed class ScanSettings
                         probePorts,
                         0m);
 
-                    legacyTargets.Add(new StoreTargetEntry(
+                    fileTargets.Add(new StoreTargetEntry(
                         parsed.StoreName,
                         parsed.StartAddress.ToString(),
                         parsed.EndAddress.ToString(),
@@ -249,21 +247,21 @@ public sealed class ScanSettings
             }
         }
 
-        if (legacyTargets.Count == 0 && fileOptions?.Subnets is not null)
+        if (fileTargets.Count == 0 && fileModel?.Subnets is not null)
         {
-            foreach (var subnet in fileOptions.Subnets)
+            foreach (var subnet in fileModel.Subnets)
             {
                 if (string.IsNullOrWhiteSpace(subnet))
                 {
                     continue;
                 }
 
-                var parsed = NetworkTarget.FromCidr(subnet.Trim(), "사용자 지정", "", "없음", null, 0m);
-                legacyTargets.Add(new StoreTargetEntry(
+                var parsed = NetworkTarget.FromCidr(subnet.Trim(), "사용자 지정", "", ManagementProgramCatalog.None, null, 0m);
+                fileTargets.Add(new StoreTargetEntry(
                     parsed.StoreName,
                     parsed.StartAddress.ToString(),
                     parsed.EndAddress.ToString(),
-                    "없음",
+                    ManagementProgramCatalog.None,
                     null,
                     0,
                     0,
@@ -275,7 +273,7 @@ public sealed class ScanSettings
             }
         }
 
-        return NormalizeStoreTargets(legacyTargets);
+        return NormalizeStoreTargets(fileTargets);
     }
 
     private static IReadOnlyList<StoreTargetEntry> NormalizeStoreTargets(
@@ -407,44 +405,44 @@ public sealed class ScanSettings
         return decimal.Round(snackRevenuePercent, 2, MidpointRounding.AwayFromZero);
     }
 
-    private static ScanSettings CreateFromFileOptions(ScanSettingsFile? fileOptions)
+    private static ScanSettings CreateFromFileModel(ScanSettingsFile? fileModel)
     {
-        var storeTargets = NormalizeStoreTargets(fileOptions);
-        var subnets = NormalizeSubnets(fileOptions?.Subnets);
-        var dailyScanTimes = NormalizeTimes(ParseTimes(fileOptions?.DailyScanTimes));
-        var priorityProbePorts = NormalizePriorityProbePorts(fileOptions?.PriorityProbePorts);
+        var storeTargets = NormalizeStoreTargets(fileModel);
+        var subnets = NormalizeSubnets(fileModel?.Subnets);
+        var dailyScanTimes = NormalizeTimes(ParseTimes(fileModel?.DailyScanTimes));
+        var priorityProbePorts = NormalizePriorityProbePorts(fileModel?.PriorityProbePorts);
         var priorityProbePortDescriptions =
-            ProbePortCatalog.NormalizeOverrides(fileOptions?.PriorityProbePortDescriptions);
+            ProbePortCatalog.NormalizeOverrides(fileModel?.PriorityProbePortDescriptions);
 
         return new ScanSettings
         {
             StoreTargets = storeTargets,
             Subnets = subnets,
-            PingTimeoutMs = fileOptions?.PingTimeoutMs ?? 800,
-            MaxDegreeOfParallelism = fileOptions?.MaxDegreeOfParallelism ?? 64,
-            MaxHostsPerSubnet = fileOptions?.MaxHostsPerSubnet ?? 4096,
-            RunImmediatelyOnStart = fileOptions?.RunImmediatelyOnStart ?? false,
-            ScanIntervalMinutes = Math.Max(0, fileOptions?.ScanIntervalMinutes ?? 0),
-            HistoryRetentionDays = Math.Max(0, fileOptions?.HistoryRetentionDays ?? 0),
-            SendHourlyDailyScanGraphToTelegram = fileOptions?.SendHourlyDailyScanGraphToTelegram ?? false,
-            SendThirtyDayRevenueReportToTelegram = fileOptions?.SendThirtyDayRevenueReportToTelegram ?? false,
-            SendWeeklyStoreReportToTelegram = fileOptions?.SendWeeklyStoreReportToTelegram ?? false,
-            WeeklyStoreReportFrequency = fileOptions?.WeeklyStoreReportFrequency ?? "daily",
-            WeeklyStoreReportDailyTime = fileOptions?.WeeklyStoreReportDailyTime ?? "09:05",
-            ThirtyDayRevenueReportFrequency = fileOptions?.ThirtyDayRevenueReportFrequency ?? "daily",
-            ThirtyDayRevenueReportDailyTime = fileOptions?.ThirtyDayRevenueReportDailyTime ?? "09:05",
+            PingTimeoutMs = fileModel?.PingTimeoutMs ?? 800,
+            MaxDegreeOfParallelism = fileModel?.MaxDegreeOfParallelism ?? 64,
+            MaxHostsPerSubnet = fileModel?.MaxHostsPerSubnet ?? 4096,
+            RunImmediatelyOnStart = fileModel?.RunImmediatelyOnStart ?? false,
+            ScanIntervalMinutes = Math.Max(0, fileModel?.ScanIntervalMinutes ?? 0),
+            HistoryRetentionDays = Math.Max(0, fileModel?.HistoryRetentionDays ?? 0),
+            SendHourlyDailyScanGraphToTelegram = fileModel?.SendHourlyDailyScanGraphToTelegram ?? false,
+            SendThirtyDayRevenueReportToTelegram = fileModel?.SendThirtyDayRevenueReportToTelegram ?? false,
+            SendWeeklyStoreReportToTelegram = fileModel?.SendWeeklyStoreReportToTelegram ?? false,
+            WeeklyStoreReportFrequency = fileModel?.WeeklyStoreReportFrequency ?? "daily",
+            WeeklyStoreReportDailyTime = fileModel?.WeeklyStoreReportDailyTime ?? "09:05",
+            ThirtyDayRevenueReportFrequency = fileModel?.ThirtyDayRevenueReportFrequency ?? "daily",
+            ThirtyDayRevenueReportDailyTime = fileModel?.ThirtyDayRevenueReportDailyTime ?? "09:05",
             DailyScanTimes = dailyScanTimes,
             PriorityProbePorts = priorityProbePorts,
             PriorityProbePortDescriptions = priorityProbePortDescriptions,
-            TelegramBotToken = fileOptions?.TelegramBotToken?.Trim() ?? string.Empty,
-            TelegramChatId = fileOptions?.TelegramChatId?.Trim() ?? string.Empty,
-            UiTheme = fileOptions?.UiTheme?.Trim() ?? string.Empty
+            TelegramBotToken = fileModel?.TelegramBotToken?.Trim() ?? string.Empty,
+            TelegramChatId = fileModel?.TelegramChatId?.Trim() ?? string.Empty,
+            UiTheme = fileModel?.UiTheme?.Trim() ?? string.Empty
         };
     }
 
     private ScanSettingsFile ToFileModel()
     {
-        var fileOptions = new ScanSettingsFile
+        return new ScanSettingsFile
         {
             StoreTargets = StoreTargets.Select(target =>
                 new StoreTargetEntryFile
@@ -452,7 +450,7 @@ public sealed class ScanSettings
                     StoreName = target.StoreName,
                     StartIp = target.StartIp,
                     EndIp = target.EndIp,
-                    ManagementProgram = target.ManagementProgramText == "없음" ? null : target.ManagementProgramText,
+                    ManagementProgram = target.ManagementProgramText == ManagementProgramCatalog.None ? null : target.ManagementProgramText,
                     ProbePorts = target.ProbePorts is null || target.ProbePorts.Count == 0 ? null : NormalizeProbePorts(target.ProbePorts).ToList(),
                     HourlyRate = target.HourlyRate > 0 ? target.HourlyRate : null,
                     SnackRevenuePercent = target.SnackRevenuePercent > 0 ? target.SnackRevenuePercent : null,
@@ -490,8 +488,6 @@ public sealed class ScanSettings
             TelegramChatId = string.IsNullOrWhiteSpace(TelegramChatId) ? null : TelegramChatId.Trim(),
             UiTheme = string.IsNullOrWhiteSpace(UiTheme) ? null : UiTheme.Trim()
         };
-
-        return fileOptions;
     }
 
     private static void Validate(ScanSettings settings, string source)
@@ -527,7 +523,7 @@ public sealed class ScanSettings
 
         foreach (var subnet in settings.Subnets)
         {
-            _ = NetworkTarget.FromCidr(subnet, "사용자 지정", "", "없음", null, 0m);
+            _ = NetworkTarget.FromCidr(subnet, "사용자 지정", "", ManagementProgramCatalog.None, null, 0m);
         }
 
         foreach (var target in settings.StoreTargets)

@@ -4,7 +4,7 @@ public sealed record StoreTargetEntry(
     string StoreName,
     string StartIp,
     string EndIp,
-    string ManagementProgram = "없음",
+    string ManagementProgram = ManagementProgramCatalog.None,
     IReadOnlyList<int>? ProbePorts = null,
     decimal HourlyRate = 0m,
     decimal SnackRevenuePercent = 0m,
