@@ -106,7 +106,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class HostPoolSnapshot
+    private sealed class PortProbeDialogState
     {
         public MainForm owner = default!;
         public DataGridView resultsGrid = default!;
@@ -306,7 +306,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class HostPoolScanContext
+    private sealed partial class PortProbeScanContext
     {
         public List<int> savedPriorityProbePorts = default!;
         public Dictionary<int, string> savedPriorityProbePortDescriptions = default!;
@@ -320,29 +320,29 @@ public sealed partial class MainForm : Form
         public NumericUpDown timeoutNumeric = default!;
         public Label commonPortsLabel = default!;
         public PortRangeScanner scanner = default!;
-        public HostPoolSnapshot snapshot = default!;
+        public PortProbeDialogState dialogState = default!;
 
         internal void ResetPriorityPortsButton_Click(object? sender, EventArgs e)
         {
-            snapshot.priorityProbePorts.Clear();
+            dialogState.priorityProbePorts.Clear();
             foreach (var port in savedPriorityProbePorts)
             {
-                snapshot.priorityProbePorts.Add(port);
+                dialogState.priorityProbePorts.Add(port);
             }
 
-            snapshot.owner._priorityProbePortDescriptions = savedPriorityProbePortDescriptions.ToDictionary(entry => entry.Key, entry => entry.Value);
-            snapshot.priorityListBox.Refresh();
-            if (snapshot.priorityProbePorts.Count > 0)
+            dialogState.owner._priorityProbePortDescriptions = savedPriorityProbePortDescriptions.ToDictionary(entry => entry.Key, entry => entry.Value);
+            dialogState.priorityListBox.Refresh();
+            if (dialogState.priorityProbePorts.Count > 0)
             {
-                snapshot.priorityListBox.SelectedIndex = 0;
+                dialogState.priorityListBox.SelectedIndex = 0;
             }
-            snapshot.UpdatePortDescriptionEditor();
-            snapshot.SetPriorityPortStatus("저장된 우선 포트 기준으로 복원했습니다.");
+            dialogState.UpdatePortDescriptionEditor();
+            dialogState.SetPriorityPortStatus("저장된 우선 포트 기준으로 복원했습니다.");
         }
 
         internal void Dialog_FormClosing(object? sender, FormClosingEventArgs e)
         {
-            if (snapshot.priorityPortsDirty && MessageBox.Show(snapshot.dialog, "저장하지 않은 포트 정책 변경이 있습니다. 저장하지 않고 닫으시겠습니까?", "포트 정책 저장 확인", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+            if (dialogState.priorityPortsDirty && MessageBox.Show(dialogState.dialog, "저장하지 않은 포트 정책 변경이 있습니다. 저장하지 않고 닫으시겠습니까?", "포트 정책 저장 확인", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 e.Cancel = true;
                 return;

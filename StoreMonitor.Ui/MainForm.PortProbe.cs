@@ -24,7 +24,7 @@ public sealed partial class MainForm : Form
             BackColor = CurrentUiThemePalette.WindowBackground,
             ForeColor = CurrentUiThemePalette.InfoValueColor
         };
-        var snapshot = new HostPoolSnapshot
+        var dialogState = new PortProbeDialogState
         {
             owner = this,
             dialog = dialog,
@@ -55,9 +55,9 @@ public sealed partial class MainForm : Form
             resultSelectionAddButton = new Button { Text = "선택 포트 추가", Location = new Point(14, 530), Size = new Size(120, 28) },
             commonCandidateAddButton = new Button { Text = "공통 포트 추가", Location = new Point(140, 530), Size = new Size(120, 28) }
         };
-        var context = new HostPoolScanContext
+        var context = new PortProbeScanContext
         {
-            snapshot = snapshot,
+            dialogState = dialogState,
             scanner = new PortRangeScanner(),
             savedPriorityProbePorts = _priorityProbePorts.ToList(),
             savedPriorityProbePortDescriptions = _priorityProbePortDescriptions.ToDictionary(entry => entry.Key, entry => entry.Value),
@@ -70,31 +70,31 @@ public sealed partial class MainForm : Form
             commonPortsLabel = new Label { AutoSize = false, Location = new Point(14, 504), Size = new Size(500, 22), Text = "공통 포트: -" }
         };
 
-        var grid = snapshot.resultsGrid;
+        var grid = dialogState.resultsGrid;
         grid.Columns.Add("ip", "IP 주소");
         grid.Columns.Add("port", "포트");
         grid.Columns.Add("role", "용도");
-        snapshot.priorityListBox.Format += snapshot.PriorityListBox_Format;
-        snapshot.priorityListBox.SelectedIndexChanged += snapshot.PriorityListBox_SelectedIndexChanged;
-        snapshot.priorityListBox.DoubleClick += snapshot.PriorityListBox_DoubleClick;
-        grid.SelectionChanged += snapshot.ResultsGrid_SelectionChanged;
-        snapshot.moveUpPortButton.Click += snapshot.MoveUpPortButton_Click;
-        snapshot.moveDownPortButton.Click += snapshot.MoveDownPortButton_Click;
-        snapshot.removePortButton.Click += snapshot.RemovePortButton_Click;
-        snapshot.resultSelectionAddButton.Click += snapshot.ResultSelectionAddButton_Click;
-        snapshot.commonCandidateAddButton.Click += snapshot.CommonCandidateAddButton_Click;
-        snapshot.savePolicyButton.Click += context.SavePolicyButton_Click;
+        dialogState.priorityListBox.Format += dialogState.PriorityListBox_Format;
+        dialogState.priorityListBox.SelectedIndexChanged += dialogState.PriorityListBox_SelectedIndexChanged;
+        dialogState.priorityListBox.DoubleClick += dialogState.PriorityListBox_DoubleClick;
+        grid.SelectionChanged += dialogState.ResultsGrid_SelectionChanged;
+        dialogState.moveUpPortButton.Click += dialogState.MoveUpPortButton_Click;
+        dialogState.moveDownPortButton.Click += dialogState.MoveDownPortButton_Click;
+        dialogState.removePortButton.Click += dialogState.RemovePortButton_Click;
+        dialogState.resultSelectionAddButton.Click += dialogState.ResultSelectionAddButton_Click;
+        dialogState.commonCandidateAddButton.Click += dialogState.CommonCandidateAddButton_Click;
+        dialogState.savePolicyButton.Click += context.SavePolicyButton_Click;
         context.scanButton.Click += context.ScanButton_Click;
         dialog.FormClosing += context.Dialog_FormClosing;
 
         var addDirectPortButton = new Button { Text = "직접 추가", Location = new Point(630, 407), Size = new Size(130, 28) };
-        addDirectPortButton.Click += snapshot.AddDirectPortButton_Click;
+        addDirectPortButton.Click += dialogState.AddDirectPortButton_Click;
         var setRoleButton = new Button { Text = "용도 저장", Location = new Point(770, 468), Size = new Size(116, 28) };
-        setRoleButton.Click += snapshot.SetPriorityPortRoleButton_Click;
+        setRoleButton.Click += dialogState.SetPriorityPortRoleButton_Click;
         var resetButton = new Button { Text = "저장값 복원", Location = new Point(770, 188), Size = new Size(116, 30) };
         resetButton.Click += context.ResetPriorityPortsButton_Click;
         var closeButton = new Button { Text = "닫기", Location = new Point(796, 560), Size = new Size(90, 30) };
-        closeButton.Click += snapshot.CloseButton_Click;
+        closeButton.Click += dialogState.CloseButton_Click;
 
         dialog.Controls.AddRange(
         [
@@ -109,35 +109,35 @@ public sealed partial class MainForm : Form
             new Label { Text = "대기(ms)", AutoSize = true, Location = new Point(590, 17) },
             context.timeoutNumeric,
             context.scanButton,
-            snapshot.statusLabel,
+            dialogState.statusLabel,
             grid,
             context.commonPortsLabel,
-            snapshot.resultSelectionAddButton,
-            snapshot.commonCandidateAddButton,
+            dialogState.resultSelectionAddButton,
+            dialogState.commonCandidateAddButton,
             new Label { Text = "우선 포트 (위에서부터 먼저 확인)", AutoSize = true, Location = new Point(530, 58) },
-            snapshot.priorityListBox,
-            snapshot.moveUpPortButton,
-            snapshot.moveDownPortButton,
-            snapshot.removePortButton,
+            dialogState.priorityListBox,
+            dialogState.moveUpPortButton,
+            dialogState.moveDownPortButton,
+            dialogState.removePortButton,
             resetButton,
-            snapshot.directPortNumeric,
+            dialogState.directPortNumeric,
             addDirectPortButton,
-            snapshot.priorityPortRoleLabel,
-            snapshot.priorityPortRoleTextBox,
+            dialogState.priorityPortRoleLabel,
+            dialogState.priorityPortRoleTextBox,
             setRoleButton,
-            snapshot.policySaveStatusLabel,
-            snapshot.savePolicyButton,
+            dialogState.policySaveStatusLabel,
+            dialogState.savePolicyButton,
             closeButton
         ]);
 
-        snapshot.priorityListBox.DataSource = snapshot.priorityProbePorts;
-        snapshot.statusLabel.Text = "IP 범위와 포트 범위를 정하고 검사를 시작하세요.";
-        snapshot.UpdatePortPolicyButtons();
-        snapshot.UpdatePortDescriptionEditor();
+        dialogState.priorityListBox.DataSource = dialogState.priorityProbePorts;
+        dialogState.statusLabel.Text = "IP 범위와 포트 범위를 정하고 검사를 시작하세요.";
+        dialogState.UpdatePortPolicyButtons();
+        dialogState.UpdatePortDescriptionEditor();
         dialog.ShowDialog(this);
 
         // Closing with unsaved changes was confirmed in Dialog_FormClosing: those changes are dropped.
-        if (snapshot.priorityPortsDirty)
+        if (dialogState.priorityPortsDirty)
         {
             _priorityProbePorts = context.savedPriorityProbePorts.ToList();
             _priorityProbePortDescriptions = context.savedPriorityProbePortDescriptions;
@@ -146,7 +146,7 @@ public sealed partial class MainForm : Form
         return Task.CompletedTask;
     }
 
-    private sealed partial class HostPoolScanContext
+    private sealed partial class PortProbeScanContext
     {
         internal async void ScanButton_Click(object? sender, EventArgs e)
         {
@@ -158,18 +158,18 @@ public sealed partial class MainForm : Form
 
             if (!IPAddress.TryParse(startIpTextBox.Text.Trim(), out var startAddress) || !IPAddress.TryParse(endIpTextBox.Text.Trim(), out var endAddress))
             {
-                snapshot.statusLabel.Text = "IP 주소 형식을 확인하세요.";
+                dialogState.statusLabel.Text = "IP 주소 형식을 확인하세요.";
                 return;
             }
 
             var cancellation = probeCancellationSource = new CancellationTokenSource();
             isProbeScanning = true;
             scanButton.Text = "검사 중지";
-            snapshot.resultsGrid.Rows.Clear();
+            dialogState.resultsGrid.Rows.Clear();
             var hostCount = 0;
             var progress = new Progress<PortRangeHostResult>(host =>
             {
-                if (snapshot.dialog.IsDisposed)
+                if (dialogState.dialog.IsDisposed)
                 {
                     return;
                 }
@@ -177,12 +177,12 @@ public sealed partial class MainForm : Form
                 hostCount++;
                 foreach (var port in host.OpenPorts)
                 {
-                    snapshot.resultsGrid.Rows.Add(host.Address.ToString(), port, ProbePortCatalog.GetRole(port, snapshot.owner._priorityProbePortDescriptions));
+                    dialogState.resultsGrid.Rows.Add(host.Address.ToString(), port, ProbePortCatalog.GetRole(port, dialogState.owner._priorityProbePortDescriptions));
                 }
                 // The last host's report can arrive after the scan has ended; the completion text stays.
                 if (isProbeScanning)
                 {
-                    snapshot.statusLabel.Text = $"검사 중: {host.Address} 완료 ({hostCount}개 호스트)";
+                    dialogState.statusLabel.Text = $"검사 중: {host.Address} 완료 ({hostCount}개 호스트)";
                 }
             });
             try
@@ -193,20 +193,20 @@ public sealed partial class MainForm : Form
                     decimal.ToInt32(startPortNumeric.Value),
                     decimal.ToInt32(endPortNumeric.Value),
                     decimal.ToInt32(timeoutNumeric.Value),
-                    decimal.ToInt32(snapshot.owner._parallelNumeric.Value),
+                    decimal.ToInt32(dialogState.owner._parallelNumeric.Value),
                     progress,
                     cancellation.Token);
                 UpdateCommonPorts(results);
-                snapshot.statusLabel.Text = $"검사 완료: 열린 포트가 있는 호스트 {results.Count}개, 열린 포트 {results.Sum(host => host.OpenPorts.Count)}개";
-                snapshot.owner.AppendLog($"포트 검사 {startAddress} - {endAddress}: 열린 포트 {results.Sum(host => host.OpenPorts.Count)}개");
+                dialogState.statusLabel.Text = $"검사 완료: 열린 포트가 있는 호스트 {results.Count}개, 열린 포트 {results.Sum(host => host.OpenPorts.Count)}개";
+                dialogState.owner.AppendLog($"포트 검사 {startAddress} - {endAddress}: 열린 포트 {results.Sum(host => host.OpenPorts.Count)}개");
             }
             catch (OperationCanceledException)
             {
-                snapshot.statusLabel.Text = "검사를 중지했습니다.";
+                dialogState.statusLabel.Text = "검사를 중지했습니다.";
             }
             catch (ArgumentException exception)
             {
-                snapshot.statusLabel.Text = exception.Message;
+                dialogState.statusLabel.Text = exception.Message;
             }
             finally
             {
@@ -225,17 +225,17 @@ public sealed partial class MainForm : Form
         /// </summary>
         internal void UpdateCommonPorts(IReadOnlyList<PortRangeHostResult> results)
         {
-            snapshot.commonPortUsageSnapshot = results.SelectMany(host => host.OpenPorts).GroupBy(port => port).ToDictionary(group => group.Key, group => group.Count());
-            snapshot.commonPortsSnapshot = snapshot.commonPortUsageSnapshot
+            dialogState.commonPortUsageSnapshot = results.SelectMany(host => host.OpenPorts).GroupBy(port => port).ToDictionary(group => group.Key, group => group.Count());
+            dialogState.commonPortsSnapshot = dialogState.commonPortUsageSnapshot
                 .Where(entry => entry.Value * 2 >= results.Count)
                 .OrderByDescending(entry => entry.Value)
                 .ThenBy(entry => entry.Key)
                 .Select(entry => entry.Key)
                 .ToArray();
-            commonPortsLabel.Text = snapshot.commonPortsSnapshot.Length == 0
+            commonPortsLabel.Text = dialogState.commonPortsSnapshot.Length == 0
                 ? "공통 포트: -"
-                : "공통 포트: " + string.Join(", ", snapshot.commonPortsSnapshot.Select(port => $"{port}({snapshot.commonPortUsageSnapshot[port]})"));
-            snapshot.UpdatePortPolicyButtons();
+                : "공통 포트: " + string.Join(", ", dialogState.commonPortsSnapshot.Select(port => $"{port}({dialogState.commonPortUsageSnapshot[port]})"));
+            dialogState.UpdatePortPolicyButtons();
         }
 
         /// <summary>
@@ -244,28 +244,28 @@ public sealed partial class MainForm : Form
         /// </summary>
         internal async void SavePolicyButton_Click(object? sender, EventArgs e)
         {
-            var owner = snapshot.owner;
-            snapshot.savePolicyButton.Enabled = false;
+            var owner = dialogState.owner;
+            dialogState.savePolicyButton.Enabled = false;
             try
             {
                 if (!owner._portProbeOnlyMode)
                 {
                     await owner.PersistCurrentSettingsSilentlyAsync("우선 포트");
                 }
-                savedPriorityProbePorts = snapshot.priorityProbePorts.ToList();
+                savedPriorityProbePorts = dialogState.priorityProbePorts.ToList();
                 savedPriorityProbePortDescriptions = owner._priorityProbePortDescriptions.ToDictionary(entry => entry.Key, entry => entry.Value);
-                snapshot.priorityPortsDirty = false;
+                dialogState.priorityPortsDirty = false;
                 await owner.SaveProbePortPolicyAsync(savedPriorityProbePorts, "포트 검사");
-                snapshot.policySaveStatusLabel.Text = $"포트 정책을 저장했습니다. ({DateTime.Now:HH:mm:ss})";
+                dialogState.policySaveStatusLabel.Text = $"포트 정책을 저장했습니다. ({DateTime.Now:HH:mm:ss})";
             }
             catch (Exception exception)
             {
-                snapshot.policySaveStatusLabel.Text = "서버 정책 저장 실패: " + exception.Message;
+                dialogState.policySaveStatusLabel.Text = "서버 정책 저장 실패: " + exception.Message;
                 owner.AppendLog("포트 정책 저장 실패: " + exception.Message);
             }
             finally
             {
-                snapshot.savePolicyButton.Enabled = true;
+                dialogState.savePolicyButton.Enabled = true;
             }
         }
     }
