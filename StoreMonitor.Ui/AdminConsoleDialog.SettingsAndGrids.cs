@@ -229,7 +229,6 @@ sealed partial class AdminConsoleDialog : Form
         // modes below apply only when at most one row was selected.
         if (previouslySelectedIds.Count > 1)
         {
-            var restoredSelection = false;
             foreach (DataGridViewRow row in _apiKeysGrid.Rows)
             {
                 if (row.Tag is not AdminApiKeyRow item || !previouslySelectedIds.Contains(item.ApiKeyId))
@@ -244,18 +243,9 @@ sealed partial class AdminConsoleDialog : Form
                 {
                     _apiKeysGrid.CurrentCell = row.Cells[0];
                 }
-
-                restoredSelection = true;
             }
 
-            if (restoredSelection)
-            {
-                HandleApiKeySelectionChanged();
-            }
-            else
-            {
-                HandleApiKeySelectionChanged();
-            }
+            HandleApiKeySelectionChanged();
 
             return;
         }

@@ -58,7 +58,7 @@ public sealed partial class MainForm
         {
             var uiThemePalette = CurrentUiThemePalette;
             var palette = GetAnalyticsPalette(storeNames, storeColors);
-            var hitRegions = new List<(RectangleF Bounds, string DateLabel, string StoreName)>();
+            var hitRegions = new List<(RectangleF Bounds, string BucketLabel, string StoreName)>();
             // Labels must be unique ignoring case; ToDictionary throws on a duplicate.
             var bucketsByLabel = buckets.ToDictionary(bucket => bucket.Label, StringComparer.OrdinalIgnoreCase);
             var toolTip = new ToolTip
@@ -127,7 +127,7 @@ public sealed partial class MainForm
                 Margin = Padding.Empty
             }, UiThemeRole.ChartSurface);
 
-            void RenderChart()
+            void ResizeChartPanel()
             {
                 // Each bucket gets at least 38 px and the chart at least 620 px. A wider chart
                 // than the host scrolls horizontally, because AutoScroll is on.
@@ -142,8 +142,8 @@ public sealed partial class MainForm
                 chartPanel.Invalidate();
             }
 
-            chartHost.Resize += (_, _) => RenderChart();
-            chartHost.HandleCreated += (_, _) => RenderChart();
+            chartHost.Resize += (_, _) => ResizeChartPanel();
+            chartHost.HandleCreated += (_, _) => ResizeChartPanel();
             chartHost.Controls.Add(chartPanel);
 
             chartPanel.Paint += (_, e) =>
@@ -193,9 +193,9 @@ public sealed partial class MainForm
             chartPanel.MouseMove += (_, e) =>
             {
                 // Regions are checked from last to first so the shape drawn last, which is on top,
-                // wins. A miss returns the default tuple, whose DateLabel is null.
+                // wins. A miss returns the default tuple, whose BucketLabel is null.
                 var hit = hitRegions.LastOrDefault(region => region.Bounds.Contains(e.Location));
-                if (hit.DateLabel == null)
+                if (hit.BucketLabel == null)
                 {
                     if (currentTooltipText != null)
                     {
@@ -207,7 +207,7 @@ public sealed partial class MainForm
                 }
 
                 var tooltipText = BuildAnalyticsTooltipText(
-                    hit.DateLabel,
+                    hit.BucketLabel,
                     hit.StoreName,
                     isPercentage,
                     bucketsByLabel,
@@ -247,7 +247,7 @@ public sealed partial class MainForm
             decimal maxValue,
             IReadOnlyList<Color> palette,
             bool isPercentage,
-            IList<(RectangleF Bounds, string DateLabel, string StoreName)> hitRegions,
+            IList<(RectangleF Bounds, string BucketLabel, string StoreName)> hitRegions,
             string valueSuffix = "원")
         {
             if (buckets.Count == 0 || storeNames.Count == 0)
@@ -348,9 +348,9 @@ public sealed partial class MainForm
             for (var index = 0; index < buckets.Count; index++)
             {
                 var bucket = buckets[index];
-                var centerX = plotArea.Left + (slotWidth * index);
+                var slotX = plotArea.Left + (slotWidth * index);
                 var groupBarWidth = slotWidth * 0.76f;
-                var barX = centerX + (slotWidth * 0.12f);
+                var barX = slotX + (slotWidth * 0.12f);
 
                 if (chartMode == AnalyticsChartMode.Stacked)
                 {
@@ -478,9 +478,9 @@ public sealed partial class MainForm
             // the magnitude is 100, 2.16 rounds up to 2.5, and the result is 2.5 × 100 × 5 = 1250,
             // which gives 250 per grid line.
             var padded = maxObserved * 1.08m;
-            var roundedPadMax = (double)padded / 5d;
-            var magnitude = Math.Pow(10d, Math.Floor(Math.Log10(roundedPadMax)));
-            var normalized = roundedPadMax / magnitude;
+            var rawStep = (double)padded / 5d;
+            var magnitude = Math.Pow(10d, Math.Floor(Math.Log10(rawStep)));
+            var normalized = rawStep / magnitude;
             var niceBase = normalized switch
             {
                 <= 1d => 1d,
@@ -672,20 +672,18 @@ public sealed partial class MainForm
             IReadOnlyList<string> storeNames,
             IReadOnlyDictionary<string, Color>? storeColors = null)
         {
-            var fallbackPalette = AnalyticsHighContrastPalette;
-
             // With no stores the shared fallback array itself is returned; otherwise there is
             // exactly one colour per store, in store order.
             if (storeNames.Count == 0)
             {
-                return fallbackPalette;
+                return AnalyticsHighContrastPalette;
             }
 
             return storeNames
                 .Select((storeName, index) => EnhanceAnalyticsColor(
                     storeColors != null && storeColors.TryGetValue(storeName, out var color)
                         ? color
-                        : fallbackPalette[index % fallbackPalette.Length],
+                        : AnalyticsHighContrastPalette[index % AnalyticsHighContrastPalette.Length],
                     index))
                 .ToArray();
         }

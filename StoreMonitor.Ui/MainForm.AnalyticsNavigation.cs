@@ -480,8 +480,7 @@ public sealed partial class MainForm : Form
 
     private static string FormatAnalyticsFocusDateText(DateOnly focusDate)
     {
-        var culture = KoreanDateDisplayCulture;
-        return focusDate.ToDateTime(TimeOnly.MinValue).ToString("yyyy-MM-dd (ddd)", culture);
+        return focusDate.ToDateTime(TimeOnly.MinValue).ToString("yyyy-MM-dd (ddd)", KoreanDateDisplayCulture);
     }
 
     private static string GetAnalyticsFocusMetaText(UtilizationGrouping grouping, DateOnly focusDate)

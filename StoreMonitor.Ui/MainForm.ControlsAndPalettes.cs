@@ -512,5 +512,5 @@ public sealed partial class MainForm : Form
     /// InvalidOperationException if no theme has the key "cyber", so renaming that key fails type
     /// initialisation of MainForm. The match ignores case.
     /// </summary>
-    private static UiThemePalette CurrentUiThemePalette = UiThemes.Last(theme => string.Equals(theme.Key, "cyber", StringComparison.OrdinalIgnoreCase));
+    private static UiThemePalette CurrentUiThemePalette = UiThemes.Last(theme => string.Equals(theme.Key, DefaultUiThemeKey, StringComparison.OrdinalIgnoreCase));
 }

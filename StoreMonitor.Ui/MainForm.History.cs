@@ -114,7 +114,7 @@ public sealed partial class MainForm : Form
     /// 508 total. The detail rows go into the cache instead of the snapshot, which keeps an empty
     /// DetailRows list.
     /// </summary>
-    private StoreSummarySnapshot AppendStoreSummaryHistory(ScanReport report)
+    private StoreSummarySnapshot BuildStoreSummarySnapshot(ScanReport report)
     {
         var summary = new Dictionary<string, StoreSummaryCount>(StringComparer.OrdinalIgnoreCase);
         var detailRows = new List<StoreResultRow>();
@@ -537,17 +537,17 @@ public sealed partial class MainForm : Form
     {
         var today = DateTime.Today;
         // With no stored dates, both bounds collapse to today.
-        var newestDate = _storeSummaryAvailableDates.Count > 0
+        var minDate = _storeSummaryAvailableDates.Count > 0
             ? _storeSummaryAvailableDates[^1].ToDateTime(TimeOnly.MinValue)
             : today;
-        var oldestDate = _storeSummaryAvailableDates.Count > 0
+        var maxDate = _storeSummaryAvailableDates.Count > 0
             ? _storeSummaryAvailableDates[0].ToDateTime(TimeOnly.MinValue)
             : today;
 
         // The upper bound is never earlier than today.
-        if (today > oldestDate)
+        if (today > maxDate)
         {
-            oldestDate = today;
+            maxDate = today;
         }
 
         var pickerValue = _storeSummaryDatePicker.Value.Date;
@@ -562,14 +562,14 @@ public sealed partial class MainForm : Form
 
         // Clamp the picker value into the range that is about to be set, so the assignment below
         // stays within MinDate and MaxDate.
-        if (pickerValue < newestDate)
+        if (pickerValue < minDate)
         {
-            pickerValue = newestDate;
+            pickerValue = minDate;
         }
 
-        if (pickerValue > oldestDate)
+        if (pickerValue > maxDate)
         {
-            pickerValue = oldestDate;
+            pickerValue = maxDate;
         }
 
         // The flag stays raised only while bounds and value are being set here, so handlers that
@@ -580,8 +580,8 @@ public sealed partial class MainForm : Form
         // lowered first, so a new range that lies wholly after the old one never has MinDate
         // above the old MaxDate.
         _storeSummaryDatePicker.MinDate = DateTimePicker.MinimumDateTime;
-        _storeSummaryDatePicker.MaxDate = oldestDate;
-        _storeSummaryDatePicker.MinDate = newestDate;
+        _storeSummaryDatePicker.MaxDate = maxDate;
+        _storeSummaryDatePicker.MinDate = minDate;
         if (_storeSummaryDatePicker.Value.Date != pickerValue.Date)
         {
             _storeSummaryDatePicker.Value = pickerValue;

@@ -18,8 +18,8 @@ public sealed partial class MainForm : Form
     private StoreSummarySnapshot RenderReport(ScanReport report)
     {
         _lastReport = report;
-        var appended = AppendStoreSummaryHistory(report);
-        var rows = _storeSummaryDetailRowsCache[GetStoreSummarySnapshotCacheKey(appended.Timestamp)];
+        var snapshot = BuildStoreSummarySnapshot(report);
+        var rows = _storeSummaryDetailRowsCache[GetStoreSummarySnapshotCacheKey(snapshot.Timestamp)];
 
         _resultsGrid.SuspendLayout();
         _resultsGrid.Rows.Clear();
@@ -39,7 +39,7 @@ public sealed partial class MainForm : Form
         }
         AppendLog($"응답 호스트 {liveCount:N0}개 / 검사 {scannedCount:N0}개");
 
-        return new StoreSummarySnapshot(appended.Timestamp, appended.Results, rows);
+        return new StoreSummarySnapshot(snapshot.Timestamp, snapshot.Results, rows);
     }
 
     private void UpdateStatusLabel(string status)

@@ -276,9 +276,9 @@ public sealed partial class MainForm : Form
             SqliteConnection.ClearAllPools();
             // A folder with only the older JSON history replaces the database too: the current one is
             // set aside, so the reload below builds a new one from that JSON.
-            var importsLegacyHistory = !File.Exists(Path.Combine(sourceDirectory, "scan-history.db"))
+            var importsLegacyHistory = !File.Exists(Path.Combine(sourceDirectory, StoreHistoryStore.DefaultFileName))
                 && File.Exists(Path.Combine(sourceDirectory, "scan-history.json"));
-            var replacesDatabase = File.Exists(Path.Combine(sourceDirectory, "scan-history.db")) || importsLegacyHistory;
+            var replacesDatabase = File.Exists(Path.Combine(sourceDirectory, StoreHistoryStore.DefaultFileName)) || importsLegacyHistory;
             var backupDirectory = Path.Combine(targetDirectory, "import-backup", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             var copiedCount = 0;
             foreach (var name in fileNames)
@@ -286,7 +286,7 @@ public sealed partial class MainForm : Form
                 var sourcePath = Path.Combine(sourceDirectory, name);
                 var targetPath = Path.Combine(targetDirectory, name);
                 var isJournal = name.EndsWith("-wal", StringComparison.OrdinalIgnoreCase) || name.EndsWith("-shm", StringComparison.OrdinalIgnoreCase)
-                    || (importsLegacyHistory && name == "scan-history.db");
+                    || (importsLegacyHistory && name == StoreHistoryStore.DefaultFileName);
                 if (File.Exists(targetPath) && (File.Exists(sourcePath) || (isJournal && replacesDatabase)))
                 {
                     Directory.CreateDirectory(backupDirectory);

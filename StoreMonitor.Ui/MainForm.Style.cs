@@ -116,8 +116,7 @@ public sealed partial class MainForm
     /// </summary>
     private static decimal ToSafeNumericValue(NumericUpDown control, int value)
     {
-        var candidate = Convert.ToDecimal(value);
-        return Math.Min(control.Maximum, Math.Max(control.Minimum, candidate));
+        return Math.Min(control.Maximum, Math.Max(control.Minimum, value));
     }
 
     private void ApplyUiTheme(string? rawThemeKey)
@@ -324,9 +323,9 @@ public sealed partial class MainForm
         {
             ApplyComboTheme(comboBox);
         }
-        else if (control is DataGridView legacyGrid)
+        else if (control is DataGridView dataGridView)
         {
-            ApplyGridTheme(legacyGrid);
+            ApplyGridTheme(dataGridView);
         }
 
         // Children are visited whether or not this control had a role, so marked controls nested

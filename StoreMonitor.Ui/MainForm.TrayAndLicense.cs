@@ -435,8 +435,7 @@ public sealed partial class MainForm : Form
 
     private void UpdateTitleDisplays()
     {
-        var storeTitleText = BuildCompressedStoreTitleText();
-        Text = BuildWindowTitle(storeTitleText);
+        Text = BuildWindowTitle(BuildCompressedStoreTitleText());
         RefreshTrayIconText();
     }
 
@@ -463,7 +462,7 @@ public sealed partial class MainForm : Form
         var runtimeContext = _runtimeApiContext;
         if (runtimeContext is null)
         {
-            _notificationTelegramTabButton.Text = "텔레그램 설정";
+            _notificationActionButton.Text = "텔레그램 설정";
             _notificationConnectionValueLabel.Text = "로컬 실행 모드";
             _notificationKeyClipboardValue = null;
             _notificationKeyValueLabel.Text = "연결된 라이선스 없음";
@@ -486,7 +485,7 @@ public sealed partial class MainForm : Form
         // The admin branch returns without touching the notice label or _lastLicenseNoticeMessage,
         // so values from an earlier state stay. ShowLicenseNoticeIfNeeded returns early in admin
         // mode.
-        _notificationTelegramTabButton.Text = runtimeContext.UsesProductOpsLicense ? "텔레그램 연결" : "상태 새로고침";
+        _notificationActionButton.Text = runtimeContext.UsesProductOpsLicense ? "텔레그램 연결" : "상태 새로고침";
         var configuredStoreCount = GetConfiguredStoreCountFromGrid();
         var targetRowSlotCount = GetTargetRowSlotCount();
         if (runtimeContext.IsAdminMode)

@@ -68,7 +68,7 @@ public sealed partial class MainForm : Form
     private readonly Button _portProbeButton;
     private readonly Button _importSettingsAndHistoryButton;
     private readonly Button _telegramReportSelectionButton;
-    private readonly Button _notificationTelegramTabButton;
+    private readonly Button _notificationActionButton;
     private readonly Button _storeSummaryPreviousPageButton;
     private readonly Button _storeSummaryNextPageButton;
     private readonly Button _storeSummaryHourlyButton;
@@ -585,14 +585,14 @@ public sealed partial class MainForm : Form
 
         // A null context is treated like a product-ops licence (`!= false`), so the button opens
         // the Telegram settings unless the context says otherwise.
-        _notificationTelegramTabButton = CreateFillButton(_runtimeApiContext?.UsesProductOpsLicense != false ? "텔레그램 연결" : "새로고침", primary: false);
-        _notificationTelegramTabButton.AutoSize = false;
-        _notificationTelegramTabButton.Width = 96;
-        _notificationTelegramTabButton.Height = 28;
-        _notificationTelegramTabButton.Margin = Padding.Empty;
-        _notificationTelegramTabButton.Padding = new Padding(8, 0, 8, 0);
-        _notificationTelegramTabButton.Font = new Font("Segoe UI", 8.25F, FontStyle.Regular, GraphicsUnit.Point);
-        _notificationTelegramTabButton.Click += async (_, _) =>
+        _notificationActionButton = CreateFillButton(_runtimeApiContext?.UsesProductOpsLicense != false ? "텔레그램 연결" : "새로고침", primary: false);
+        _notificationActionButton.AutoSize = false;
+        _notificationActionButton.Width = 96;
+        _notificationActionButton.Height = 28;
+        _notificationActionButton.Margin = Padding.Empty;
+        _notificationActionButton.Padding = new Padding(8, 0, 8, 0);
+        _notificationActionButton.Font = new Font("Segoe UI", 8.25F, FontStyle.Regular, GraphicsUnit.Point);
+        _notificationActionButton.Click += async (_, _) =>
         {
             if (_runtimeApiContext?.UsesProductOpsLicense != false)
             {
@@ -620,10 +620,10 @@ public sealed partial class MainForm : Form
 
             UpdateNotificationSummary();
         };
-        SetToolTip(_notificationTelegramTabButton, _runtimeApiContext?.UsesProductOpsLicense != false
+        SetToolTip(_notificationActionButton, _runtimeApiContext?.UsesProductOpsLicense != false
             ? "홈페이지의 내 계정에서 본인 텔레그램 연결하기"
             : "API 서버에서 현재 라이선스 상태와 남은 매장 수를 다시 불러옵니다.");
-        notificationHeader.Controls.Add(_notificationTelegramTabButton, 1, 0);
+        notificationHeader.Controls.Add(_notificationActionButton, 1, 0);
         notificationInner.Controls.Add(notificationHeader, 0, 0);
         // The bot-token and chat-id boxes are never added to a layout. They only carry values and
         // are not shown on screen.
@@ -1030,16 +1030,16 @@ public sealed partial class MainForm : Form
         resultsCard.Controls.Add(resultsLayout);
         rightLayout.Controls.Add(resultsCard, 0, 2);
 
-        var launchDebugLogCard = CreateCardPanel(new Padding(14));
-        var launchDebugLogCardLayout = new TableLayoutPanel
+        var runLogCard = CreateCardPanel(new Padding(14));
+        var runLogCardLayout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
             RowCount = 2
         };
-        launchDebugLogCardLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        launchDebugLogCardLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-        launchDebugLogCardLayout.Controls.Add(CreateSectionTitle("실행 로그"), 0, 0);
+        runLogCardLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        runLogCardLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        runLogCardLayout.Controls.Add(CreateSectionTitle("실행 로그"), 0, 0);
         _logTextBox = ThemeRegistry.Mark(new TextBox
         {
             Dock = DockStyle.Fill,
@@ -1051,11 +1051,11 @@ public sealed partial class MainForm : Form
             ForeColor = CurrentUiThemePalette.ReadOnlyTextForeground,
             Font = new Font("Consolas", 8.5F, FontStyle.Regular, GraphicsUnit.Point)
         }, UiThemeRole.ReadOnlyText);
-        launchDebugLogCardLayout.Controls.Add(_logTextBox, 0, 1);
-        launchDebugLogCard.Controls.Add(launchDebugLogCardLayout);
-        launchDebugLogCard.Margin = Padding.Empty;
+        runLogCardLayout.Controls.Add(_logTextBox, 0, 1);
+        runLogCard.Controls.Add(runLogCardLayout);
+        runLogCard.Margin = Padding.Empty;
 
-        rightLayout.Controls.Add(launchDebugLogCard, 0, 3);
+        rightLayout.Controls.Add(runLogCard, 0, 3);
 
         _scheduleTimer.Tick += async (_, _) => await OnScheduleTimerTickAsync();
         _hourlyTelegramGraphTimer.Tick += async (_, _) => await OnHourlyTelegramGraphTimerTickAsync();

@@ -33,15 +33,15 @@ internal static partial class Program
                 var workingArea = currentScreen.WorkingArea;
                 var borderWidth = Math.Max(0, form.Width - form.ClientSize.Width);
                 var borderHeight = Math.Max(0, form.Height - form.ClientSize.Height);
-                // Despite the name, this is the upper bound: the working area less the frame and a
+                // The upper bound: the working area less the frame and a
                 // 32-pixel margin, but never under 360 by 240.
-                var minClientWidth = Math.Max(360, workingArea.Width - borderWidth - 32);
-                var minClientHeight = Math.Max(240, workingArea.Height - borderHeight - 32);
+                var maxClientWidth = Math.Max(360, workingArea.Width - borderWidth - 32);
+                var maxClientHeight = Math.Max(240, workingArea.Height - borderHeight - 32);
                 // Grows only, never shrinks: e.g. client width 500, preferred 420 plus padding 40
                 // keeps 500; preferred 700 gives 740, capped by the bound.
                 var targetClientSize = new Size(
-                    Math.Min(minClientWidth, Math.Max(form.ClientSize.Width, preferred.Width + shellPanel.Padding.Horizontal)),
-                    Math.Min(minClientHeight, Math.Max(form.ClientSize.Height, preferred.Height + shellPanel.Padding.Vertical)));
+                    Math.Min(maxClientWidth, Math.Max(form.ClientSize.Width, preferred.Width + shellPanel.Padding.Horizontal)),
+                    Math.Min(maxClientHeight, Math.Max(form.ClientSize.Height, preferred.Height + shellPanel.Padding.Vertical)));
 
                 if (form.ClientSize.Width != targetClientSize.Width || form.ClientSize.Height != targetClientSize.Height)
                 {

@@ -171,7 +171,7 @@ internal static partial class Program
     private static readonly Color PromptButtonBackColor = Color.FromArgb(20, 39, 64);
     private static readonly Color PromptDangerColor = Color.FromArgb(122, 32, 48);
 
-    private static string _currentProfileName = "default";
+    private static string _currentProfileName = DefaultProfileName;
 
     private static Panel CreatePromptSurfacePanel()
     {

@@ -356,7 +356,7 @@ internal static partial class Program
         return Path.Combine(GetCurrentStorageDirectory(), fileName);
     }
 
-    private static void TryCreateDesktopShortcut(string shortcutName, string profileName)
+    private static void CreateDesktopShortcut(string shortcutName, string profileName)
     {
         var desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         var safeShortcutName = NormalizeShortcutName(shortcutName);
