@@ -117,15 +117,13 @@ sealed partial class AdminConsoleDialog : Form
 
     private async Task ImportLocalSettingsAsync()
     {
-        var settings = await ScanSettings.LoadAsync(ScanSettings.GetDefaultPath(Program.GetCurrentStorageDirectory()));
-        _scanSettingsJsonTextBox.Text = settings.ToJson();
+        _scanSettingsJsonTextBox.Text = (await ScanSettings.LoadAsync(ScanSettings.GetDefaultPath(Program.GetCurrentStorageDirectory()))).ToJson();
         _scanSettingsStatusLabel.Text = "로컬 scanner-settings.json 파일을 불러왔습니다.";
     }
 
     private void FormatScanSettingsJson()
     {
-        var settings = ScanSettings.FromJson(_scanSettingsJsonTextBox.Text, "관리자 콘솔 JSON");
-        _scanSettingsJsonTextBox.Text = settings.ToJson();
+        _scanSettingsJsonTextBox.Text = ScanSettings.FromJson(_scanSettingsJsonTextBox.Text, "관리자 콘솔 JSON").ToJson();
         _scanSettingsStatusLabel.Text = "JSON 형식을 정리했습니다.";
     }
 

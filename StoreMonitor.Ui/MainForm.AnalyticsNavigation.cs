@@ -122,8 +122,7 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            var retentionDays = GetHistoryRetentionDays();
-            await StoreHistoryStore.UpsertSnapshotAsync(_historyPath, snapshot, retentionDays);
+            await StoreHistoryStore.UpsertSnapshotAsync(_historyPath, snapshot, GetHistoryRetentionDays());
         }
         catch (Exception ex)
         {

@@ -29,8 +29,7 @@ internal static partial class Program
             {
                 rootLayout.PerformLayout();
                 var preferred = rootLayout.GetPreferredSize(Size.Empty);
-                var currentScreen = Screen.FromControl(form);
-                var workingArea = currentScreen.WorkingArea;
+                var workingArea = Screen.FromControl(form).WorkingArea;
                 var borderWidth = Math.Max(0, form.Width - form.ClientSize.Width);
                 var borderHeight = Math.Max(0, form.Height - form.ClientSize.Height);
                 // The upper bound: the working area less the frame and a

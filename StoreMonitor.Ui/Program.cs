@@ -347,8 +347,7 @@ internal static partial class Program
         // The storage folder is created on demand; the null-forgiving operator relies on path
         // always being a full file path built by BuildStoragePath.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var json = JsonSerializer.Serialize(value, JsonOptions);
-        File.WriteAllText(path, json, System.Text.Encoding.UTF8);
+        File.WriteAllText(path, JsonSerializer.Serialize(value, JsonOptions), System.Text.Encoding.UTF8);
     }
 
     private static string BuildStoragePath(string fileName)
