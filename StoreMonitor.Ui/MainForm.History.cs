@@ -85,27 +85,27 @@ public sealed partial class MainForm : Form
 
     private void GoToTodayStoreSummaryDate()
     {
-        var today = DateTime.Today;
-        if (today < _storeSummaryDatePicker.MinDate)
+        var targetDate = DateTime.Today;
+        if (targetDate < _storeSummaryDatePicker.MinDate)
         {
-            today = _storeSummaryDatePicker.MinDate;
+            targetDate = _storeSummaryDatePicker.MinDate;
         }
-        else if (today > _storeSummaryDatePicker.MaxDate)
+        else if (targetDate > _storeSummaryDatePicker.MaxDate)
         {
-            today = _storeSummaryDatePicker.MaxDate;
+            targetDate = _storeSummaryDatePicker.MaxDate;
         }
 
         // Jumping to today always turns the date filter on.
         _isStoreSummaryDateFilterEnabled = true;
         // Setting Value to the date it already holds raises no change, so the page is refreshed
         // directly instead.
-        if (_storeSummaryDatePicker.Value.Date == today.Date)
+        if (_storeSummaryDatePicker.Value.Date == targetDate.Date)
         {
             _ = RefreshStoreSummaryPageAsync();
             return;
         }
 
-        _storeSummaryDatePicker.Value = today;
+        _storeSummaryDatePicker.Value = targetDate;
     }
 
     /// <summary>

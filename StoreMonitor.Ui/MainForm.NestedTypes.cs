@@ -178,7 +178,7 @@ public sealed partial class MainForm : Form
 
             priorityListBox.Refresh();
             UpdatePortDescriptionEditor();
-            SetPriorityPortStatus($"포트 설명 저장: {port}");
+            ApplyPriorityPortChange($"포트 설명 저장: {port}");
         }
 
         internal void AddDirectPortButton_Click(object? sender, EventArgs e)
@@ -225,7 +225,7 @@ public sealed partial class MainForm : Form
             {
                 priorityListBox.SelectedIndex = Math.Min(selectedIndex, priorityProbePorts.Count - 1);
             }
-            SetPriorityPortStatus($"우선 포트 삭제: {port}");
+            ApplyPriorityPortChange($"우선 포트 삭제: {port}");
         }
 
         internal void CloseButton_Click(object? sender, EventArgs e)
@@ -255,10 +255,10 @@ public sealed partial class MainForm : Form
             }
 
             priorityListBox.SelectedIndex = priorityProbePorts.Count - 1;
-            SetPriorityPortStatus($"{sourceLabel}: {string.Join(", ", added)} 추가");
+            ApplyPriorityPortChange($"{sourceLabel}: {string.Join(", ", added)} 추가");
         }
 
-        internal void SetPriorityPortStatus(string message)
+        internal void ApplyPriorityPortChange(string message)
         {
             owner._priorityProbePorts = [.. priorityProbePorts];
             priorityPortsDirty = true;
@@ -284,7 +284,7 @@ public sealed partial class MainForm : Form
             priorityProbePorts.RemoveAt(currentIndex);
             priorityProbePorts.Insert(nextIndex, port);
             priorityListBox.SelectedIndex = nextIndex;
-            SetPriorityPortStatus($"우선순위 변경: {port}");
+            ApplyPriorityPortChange($"우선순위 변경: {port}");
         }
 
         internal void UpdatePortPolicyButtons()
@@ -337,7 +337,7 @@ public sealed partial class MainForm : Form
                 dialogState.priorityListBox.SelectedIndex = 0;
             }
             dialogState.UpdatePortDescriptionEditor();
-            dialogState.SetPriorityPortStatus("저장된 우선 포트 기준으로 복원했습니다.");
+            dialogState.ApplyPriorityPortChange("저장된 우선 포트 기준으로 복원했습니다.");
         }
 
         internal void Dialog_FormClosing(object? sender, FormClosingEventArgs e)

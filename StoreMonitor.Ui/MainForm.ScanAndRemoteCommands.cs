@@ -67,8 +67,7 @@ public sealed partial class MainForm : Form
             historySnapshotSaved = true;
             if (sendTelegramOnSuccess)
             {
-                var notificationSettings = BuildNotificationSettings(settings);
-                await TrySendTelegramSummaryAsync(notificationSettings, report);
+                await TrySendTelegramSummaryAsync(BuildNotificationSettings(settings), report);
             }
             UpdateStatusLabel(_scheduledSettings is null ? "대기 중" : "예약 대기 중");
             AppendLog(reason + " 완료");
@@ -267,8 +266,7 @@ public sealed partial class MainForm : Form
                         return;
                     }
 
-                    var message = TelegramNotifier.BuildScanSummaryMessage(report);
-                    completion.SetResult(new ProductOpsRemoteCommandResult("completed", message, null));
+                    completion.SetResult(new ProductOpsRemoteCommandResult("completed", TelegramNotifier.BuildScanSummaryMessage(report), null));
                     return;
                 }
 
@@ -347,10 +345,10 @@ public sealed partial class MainForm : Form
         if (snapshots.Count == 0 || storeNames.Length == 0)
             throw new InvalidOperationException("선택한 조건에 저장된 그래프 데이터가 없습니다.");
 
-        string title;
         string yAxisTitle;
-        bool useFixedYAxisRange;
-        string? hoverValueSuffix;
+        string valueLabel;
+        bool isPercentage;
+        string? valueSuffix;
         IReadOnlyList<StoreMetricBucket> buckets;
 
         if (metric == "revenue")
@@ -362,26 +360,26 @@ public sealed partial class MainForm : Form
                 GetConfiguredStoreSnackPercents(),
                 (int)_scheduleIntervalNumeric.Value,
                 grouping).TotalRevenueBuckets;
-            title = "예상 금액 (원)";
-            useFixedYAxisRange = false;
-            yAxisTitle = "예상 금액";
-            hoverValueSuffix = "원";
+            yAxisTitle = "예상 금액 (원)";
+            isPercentage = false;
+            valueLabel = "예상 금액";
+            valueSuffix = "원";
         }
         else if (metric == "utilization")
         {
             buckets = StoreAnalytics.BuildUtilization(snapshots, storeNames, grouping);
-            title = "가동률 (%)";
-            useFixedYAxisRange = true;
-            yAxisTitle = "가동률";
-            hoverValueSuffix = "%";
+            yAxisTitle = "가동률 (%)";
+            isPercentage = true;
+            valueLabel = "가동률";
+            valueSuffix = "%";
         }
         else
         {
             buckets = StoreAnalytics.BuildAverageActiveCounts(snapshots, storeNames, grouping);
-            title = "응답 호스트 수";
-            useFixedYAxisRange = false;
-            yAxisTitle = "응답 호스트";
-            hoverValueSuffix = null;
+            yAxisTitle = "응답 호스트 수";
+            isPercentage = false;
+            valueLabel = "응답 호스트";
+            valueSuffix = null;
         }
 
         if (buckets.Count == 0)
@@ -399,12 +397,12 @@ public sealed partial class MainForm : Form
             buckets,
             storeNames,
             chartMode,
-            useFixedYAxisRange,
-            title,
+            isPercentage,
+            yAxisTitle,
             GetConfiguredStoreColorMap(),
             null,
-            yAxisTitle,
-            hoverValueSuffix);
+            valueLabel,
+            valueSuffix);
         chartControl.Size = new Size(width, 680);
         // The control is created and laid out before DrawToBitmap; without that the off-screen
         // chart may render empty.

@@ -285,9 +285,9 @@ public sealed partial class MainForm : Form
             {
                 var sourcePath = Path.Combine(sourceDirectory, name);
                 var targetPath = Path.Combine(targetDirectory, name);
-                var isJournal = name.EndsWith("-wal", StringComparison.OrdinalIgnoreCase) || name.EndsWith("-shm", StringComparison.OrdinalIgnoreCase)
+                var staleIfDatabaseReplaced = name.EndsWith("-wal", StringComparison.OrdinalIgnoreCase) || name.EndsWith("-shm", StringComparison.OrdinalIgnoreCase)
                     || (importsLegacyHistory && name == StoreHistoryStore.DefaultFileName);
-                if (File.Exists(targetPath) && (File.Exists(sourcePath) || (isJournal && replacesDatabase)))
+                if (File.Exists(targetPath) && (File.Exists(sourcePath) || (staleIfDatabaseReplaced && replacesDatabase)))
                 {
                     Directory.CreateDirectory(backupDirectory);
                     File.Copy(targetPath, Path.Combine(backupDirectory, name), true);
@@ -298,7 +298,7 @@ public sealed partial class MainForm : Form
                     File.Copy(sourcePath, targetPath, true);
                     copiedCount++;
                 }
-                else if (isJournal && replacesDatabase && File.Exists(targetPath))
+                else if (staleIfDatabaseReplaced && replacesDatabase && File.Exists(targetPath))
                 {
                     // The old journal belongs to the replaced database and must not be replayed
                     // into the imported one; with only JSON history coming in, the old database

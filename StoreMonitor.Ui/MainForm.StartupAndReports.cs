@@ -515,7 +515,7 @@ public sealed partial class MainForm : Form
         if (ports.Count == 0) ports = LocalNetworkScanner.GetDefaultProbePorts();
         // The policy counts as new when forced, when the version token differs, or when the
         // normalized port list differs in content or order; only then is the applied list logged.
-        var isNewVersion = force || !string.Equals(_probePortPolicyVersionToken, payload.VersionToken, StringComparison.Ordinal) || !_priorityProbePorts.SequenceEqual(ports);
+        var isNewPolicy = force || !string.Equals(_probePortPolicyVersionToken, payload.VersionToken, StringComparison.Ordinal) || !_priorityProbePorts.SequenceEqual(ports);
         _priorityProbePorts = ports.ToList();
         _priorityProbePortDescriptions = new Dictionary<int, string>();
         _probePortPolicyVersionToken = payload.VersionToken ?? string.Empty;
@@ -527,7 +527,7 @@ public sealed partial class MainForm : Form
         // The sync timer is started only after the first successful policy fetch, which means
         // failed fetches never schedule retries on their own.
         if (!_probePortSyncTimer.Enabled) _probePortSyncTimer.Start();
-        if (isNewVersion) AppendLog("DB 포트 정책 적용: " + string.Join(", ", _priorityProbePorts));
+        if (isNewPolicy) AppendLog("DB 포트 정책 적용: " + string.Join(", ", _priorityProbePorts));
     }
 
     private async Task SaveProbePortPolicyAsync(IReadOnlyList<int> ports, string sourceLabel)

@@ -13,8 +13,8 @@ public sealed partial class MainForm
     {
         // The period panel is shown and its buttons enabled only when the summary grid has data
         // and a metric mode is chosen. Mode None hides everything even if rows exist.
-        var hasData = HasStoreSummaryGridData() && _storeSummaryQuickMetricMode != StoreSummaryQuickMetricMode.None;
-        _storeSummaryQuickActionPanel.Visible = hasData;
+        var showPeriodButtons = HasStoreSummaryGridData() && _storeSummaryQuickMetricMode != StoreSummaryQuickMetricMode.None;
+        _storeSummaryQuickActionPanel.Visible = showPeriodButtons;
         var selectedModeLabel = _storeSummaryQuickMetricMode switch
         {
             StoreSummaryQuickMetricMode.Revenue => "예상매출",
@@ -38,18 +38,18 @@ public sealed partial class MainForm
         _storeSummaryUtilizationButton.Text = _storeSummaryQuickMetricMode == StoreSummaryQuickMetricMode.Utilization ? "가동률 ▲" : "가동률 ▼";
         _storeSummaryScanResultButton.Text = _storeSummaryQuickMetricMode == StoreSummaryQuickMetricMode.ScanResults ? "스캔결과 ▲" : "스캔결과 ▼";
         _storeSummaryHourlyButton.Text = hourlyButtonText;
-        _storeSummaryHourlyButton.Enabled = hasData;
-        _storeSummaryDailyButton.Enabled = hasData;
-        _storeSummaryWeeklyButton.Enabled = hasData;
-        _storeSummaryMonthlyButton.Enabled = hasData;
-        // When there is no data, the tooltips are set to an empty string so the disabled buttons
+        _storeSummaryHourlyButton.Enabled = showPeriodButtons;
+        _storeSummaryDailyButton.Enabled = showPeriodButtons;
+        _storeSummaryWeeklyButton.Enabled = showPeriodButtons;
+        _storeSummaryMonthlyButton.Enabled = showPeriodButtons;
+        // With the panel hidden, the tooltips are set to an empty string so the disabled buttons
         // do not advertise a graph they cannot open.
-        SetToolTip(_storeSummaryHourlyButton, hasData
+        SetToolTip(_storeSummaryHourlyButton, showPeriodButtons
             ? (_storeSummaryQuickMetricMode == StoreSummaryQuickMetricMode.ScanResults ? "최근 24시간 스캔 결과 비교표를 엽니다." : $"{selectedModeLabel} 시간별 그래프를 엽니다.")
             : string.Empty);
-        SetToolTip(_storeSummaryDailyButton, hasData ? $"{selectedModeLabel} 일별 그래프를 엽니다." : string.Empty);
-        SetToolTip(_storeSummaryWeeklyButton, hasData ? $"{selectedModeLabel} 주간 그래프를 엽니다." : string.Empty);
-        SetToolTip(_storeSummaryMonthlyButton, hasData ? $"{selectedModeLabel} 월별 그래프를 엽니다." : string.Empty);
+        SetToolTip(_storeSummaryDailyButton, showPeriodButtons ? $"{selectedModeLabel} 일별 그래프를 엽니다." : string.Empty);
+        SetToolTip(_storeSummaryWeeklyButton, showPeriodButtons ? $"{selectedModeLabel} 주간 그래프를 엽니다." : string.Empty);
+        SetToolTip(_storeSummaryMonthlyButton, showPeriodButtons ? $"{selectedModeLabel} 월별 그래프를 엽니다." : string.Empty);
     }
 
     private static void ApplyFillButtonPalette(

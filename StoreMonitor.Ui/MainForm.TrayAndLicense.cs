@@ -302,14 +302,14 @@ public sealed partial class MainForm : Form
     {
         var updateText = "업데이트 확인";
         var updateTipText = "StoreMonitor 새 버전을 확인합니다.";
-        var pendingUpdate = _pendingStoreMonitorUpdate is { HasUpdate: true };
+        var hasPendingUpdate = _pendingStoreMonitorUpdate is { HasUpdate: true };
 
         if (_updateCheckInProgress)
         {
             updateText = "확인 중...";
             updateTipText = "업데이트 서버를 확인하는 중입니다.";
         }
-        else if (pendingUpdate)
+        else if (hasPendingUpdate)
         {
             updateText = "새 버전 업데이트";
             updateTipText = "새 버전 " + _pendingStoreMonitorUpdate!.TargetDisplay + " 을(를) 설치합니다.";
@@ -322,7 +322,7 @@ public sealed partial class MainForm : Form
             SetToolTip(_updateButton, updateTipText);
             if (_updateButton is StateAwareButton updateStateButton)
             {
-                if (pendingUpdate)
+                if (hasPendingUpdate)
                 {
                     updateStateButton.ActiveBackColor = Color.FromArgb(64, 244, 255);
                     updateStateButton.ActiveForeColor = Color.FromArgb(6, 16, 30);

@@ -425,7 +425,7 @@ public sealed partial class MainForm : Form
         _uiThemeComboBox.SelectedIndexChanged += async (_, _) =>
         {
             // _isUpdatingUiThemeSelection guards against re-entry when code sets the selection
-            // itself, for example when ApplyUiTheme syncs the combo box.
+            // itself, for example when loaded settings sync the combo box.
             if (_isUpdatingUiThemeSelection
                 || _uiThemeComboBox.SelectedItem is not UiThemePalette selectedTheme)
             {
@@ -498,8 +498,7 @@ public sealed partial class MainForm : Form
         scheduleInner.Controls.Add(historyRetentionNoteLabel, 0, 4);
         scheduleInner.SetColumnSpan(historyRetentionNoteLabel, 2);
         // This check box is never shown. It still holds the hourly 24-hour graph setting, which is
-        // presumably changed through the Telegram report selection dialog, and it saves on every
-        // change.
+        // changed through the Telegram report selection dialog, and it saves on every change.
         _sendHourlyDailyScanGraphCheckBox = new CheckBox
         {
             AutoSize = false,
@@ -1098,7 +1097,7 @@ public sealed partial class MainForm : Form
             // notification area.
             _trayIcon.Visible = false;
             _trayIcon.Dispose();
-            // _scheduleTimer and _toolTip are stopped but not disposed here.
+            // The timers are stopped but not disposed here.
             _scheduleTimer.Stop();
             _hourlyTelegramGraphTimer.Stop();
             _probePortSyncTimer.Stop();

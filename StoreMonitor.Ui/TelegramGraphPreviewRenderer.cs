@@ -302,8 +302,8 @@ internal static class TelegramGraphPreviewRenderer
             var rowHeight = 36f;
             var top = 110f;
             // The store column takes a third of the width; the rest share the remainder.
-            var storeColumn = headers.ToList().IndexOf("매장");
-            var widths = headers.Select((_, index) => index == storeColumn ? width / 3f : (width - width / 3f) / (headers.Count - 1)).ToArray();
+            var storeColumnIndex = headers.ToList().IndexOf("매장");
+            var widths = headers.Select((_, index) => index == storeColumnIndex ? width / 3f : (width - width / 3f) / (headers.Count - 1)).ToArray();
             using var headerBrush = new SolidBrush(Color.FromArgb(30, 41, 59));
             using var stripeBrush = new SolidBrush(Color.FromArgb(241, 245, 249));
             using var headerTextBrush = new SolidBrush(Color.White);
@@ -322,7 +322,7 @@ internal static class TelegramGraphPreviewRenderer
                 {
                     var cell = new RectangleF(x + 10, y, widths[column] - 20, rowHeight);
                     var text = row < 0 ? headers[column] : rows[row][column];
-                    graphics.DrawString(text, row < 0 ? bold : font, row < 0 ? headerTextBrush : textBrush, cell, column <= Math.Max(0, storeColumn) ? leftFormat : rightFormat);
+                    graphics.DrawString(text, row < 0 ? bold : font, row < 0 ? headerTextBrush : textBrush, cell, column <= Math.Max(0, storeColumnIndex) ? leftFormat : rightFormat);
                     x += widths[column];
                 }
             }
